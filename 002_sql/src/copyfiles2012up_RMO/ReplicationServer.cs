@@ -1,0 +1,10 @@
+namespace Microsoft.SqlServer.Replication
+{
+    class ReplicationServer
+    {
+        public ReplicationServer()
+        {
+            
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Microsoft.SqlServer.Replication
+{
+    internal interface ICacheable
+    {
+        object GetObject(object key);
+    }
+}

@@ -1,0 +1,19 @@
+namespace Microsoft.SqlServer.Replication
+{
+    internal class SequenceNumberDispenser {
+		public ulong GetNext() {
+			ulong result=m_SequenceNumber++;
+			return(result);
+		}
+
+		public void Reset() {
+			m_SequenceNumber=0;
+		}
+
+		public static implicit operator ulong (SequenceNumberDispenser seqNoDispenser) { 
+			return (seqNoDispenser.GetNext());
+		}
+
+		ulong m_SequenceNumber=0;
+	}
+}
