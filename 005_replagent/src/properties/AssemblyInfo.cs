@@ -19,3 +19,4 @@ using System.Security.Permissions;
 // and "{Major}.{Minor}.{Build}.*" will update just the revision.
 
 [assembly: AssemblyVersion("1.0.*")]
+[assembly: InternalsVisibleTo("Tests")]

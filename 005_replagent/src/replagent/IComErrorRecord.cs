@@ -4,26 +4,6 @@ using System.Data.SqlClient;
 using System.Runtime.InteropServices;
 
 namespace Microsoft.SqlServer.Replication {
-    /// <summary>
-	/// Interface containing ComError information for com clients of the agent
-	/// glue objects. Need to mark as visible to COM.
-	/// </summary>
-	[ComVisible(true),
-    Guid("41FF1FE4-0B7E-4e94-ABB9-1E0A8329734B")]
-	public interface IComErrorRecord {
-		string SourceType {
-			get;
-		}
-
-		string Description {
-			get;
-		}
-
-		int ErrorNumber {
-			get;
-		}
-	}
-
 	[Guid("0029598F-26FA-46f7-953B-86E2947AB19F"), ClassInterface(ClassInterfaceType.AutoDispatch)]
     public class ComErrorRecord : IComErrorRecord {
         public ComErrorRecord()

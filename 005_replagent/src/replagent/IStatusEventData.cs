@@ -3,21 +3,6 @@ using System.Runtime.InteropServices;
 using Microsoft.SqlServer.Replication;
 
 namespace Microsoft.SqlServer.Replication {
-	[ComVisible(false)]
-	internal interface IStatusEventData {
-		string Message {
-			get;
-		}
-
-		byte PercentCompleted {
-			get;
-		}
-
-		MessageStatus MessageStatus {
-			get;
-		}
-	}
-
 	/// <summary>
 	/// Status event class
 	/// </summary>

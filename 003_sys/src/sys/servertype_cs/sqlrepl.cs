@@ -20,7 +20,8 @@ namespace Microsoft.SqlServer.Replication
 	internal enum ArticleDependenciesAnalysisMethod
 	{
 		Smo = 1,
-		Replication = 2
+		Replication = 2,
+		DF_BRUTE_FORCE = 3
 	}
 
 	/// <summary>
@@ -49,6 +50,9 @@ namespace Microsoft.SqlServer.Replication
 		Retry = 1, // The step failed, but retry 
 		Failed = 2, // The step failed. 
 		Aborted = 3, // The step completed because the user or another step cancelled it. 
+		Success = Succeeded,
+		Failure = Failed,
+		AgentCancelled = Aborted,
 	}
 	
 	/// <summary>
@@ -101,6 +105,10 @@ namespace Microsoft.SqlServer.Replication
 		OCI,
 		SMO,
 		RMO,
+		SqlReplicationAgent = Agent,
+		SqlServer = SQLServer,
+		SmoApplication = SMO,
+		DotNetApplication = OS,
 	}
 
 	/// <summary>
@@ -113,7 +121,11 @@ namespace Microsoft.SqlServer.Replication
 		InProgress,
 		Idle,
 		Retry,
-		Fail
+		Fail,
+		Success = Succeed,
+		Progress = InProgress,
+		Error = Fail,
+		RetryableError = Retry
 	}
 
 	/// <summary>
@@ -126,7 +138,12 @@ namespace Microsoft.SqlServer.Replication
 		History = (byte)0x01,
 		OutputFile = (byte)0x02,
 		Status = (byte)0x04,
-		All = (byte)(History | OutputFile | Status)
+		All = (byte)(History | OutputFile | Status),
+		StatusMessageCallback = Status,
+		// the agent's written output: the output file and the history, not the status callback
+		Output = (byte)(OutputFile | History),
+		// messages of a command line run go everywhere
+		CommandLine = All
 	}
 
 	/// <summary>
@@ -339,7 +356,9 @@ namespace Microsoft.SqlServer.Replication
 	public enum SecurityMode
 	{
 		Standard,
-		Integrated
+		Integrated,
+		SqlServerAuthentication = Standard,
+		IntegratedSecurity = Integrated
 	}
 
 	/// <summary>

@@ -2,7 +2,7 @@ using System.Security;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
-class Module
+partial class Module
 {
   [DllImport("kernel32.dll", SetLastError=false)]
   [SuppressUnmanagedCodeSecurity]

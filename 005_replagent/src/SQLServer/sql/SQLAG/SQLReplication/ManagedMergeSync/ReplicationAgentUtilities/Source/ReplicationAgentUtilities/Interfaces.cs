@@ -37,6 +37,7 @@ namespace Microsoft.SqlServer.Replication
         Running,
         AbortingOnUserRequest,
         AbortingOnFailure,
-        ShuttingDownOnSuccess
+        ShuttingDownOnSuccess,
+        Finished = ShuttingDownOnSuccess
     }
 }
