@@ -78,6 +78,7 @@ namespace Microsoft.SqlServer.Replication
 	{
 		IncludeInsertColumnNames    = 8,
 		BinaryParameters            = 16,
+		ParameterizedStatement      = 32,
         DtsHorizontalPartition      = 64
 	};
 
@@ -85,6 +86,7 @@ namespace Microsoft.SqlServer.Replication
 	internal enum CreationScriptOptions : int
 	{
 		DisableScripting                          = 0,
+		None                                      = DisableScripting,
 		PrimaryObject                             = (1 << 0),
 		CustomProcedures                          = (1 << 1),
 		Identity                                  = (1 << 2),
@@ -136,7 +138,9 @@ namespace Microsoft.SqlServer.Replication
 		Version80					= 40,
 		Version80SP1				= 50,
 		Version80SP3				= 60,
-		Version90					= 90
+		Version90					= 90,
+		Shiloh						= Version80,
+		Yukon						= Version90
 	};	
 
 	internal enum MergeArticleState
@@ -151,6 +155,7 @@ namespace Microsoft.SqlServer.Replication
     {
         BcpNative         = 0,
         BcpChar           = 1,
+        None              = 2,
         ConcurrentNative  = 3,
         ConcurrentChar    = 4
     }

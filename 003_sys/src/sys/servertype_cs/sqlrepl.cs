@@ -21,7 +21,9 @@ namespace Microsoft.SqlServer.Replication
 	{
 		Smo = 1,
 		Replication = 2,
-		DF_BRUTE_FORCE = 3
+		DF_BRUTE_FORCE = 3,
+		ReplicationDefault = Replication,
+		ViewTable = 4
 	}
 
 	/// <summary>
@@ -76,7 +78,8 @@ namespace Microsoft.SqlServer.Replication
         PostShilohDistribution      = 10,
 		Merge						= 4,
         QueueReader                 = 9,
-        SnapshotDotNet              = Snapshot 
+        SnapshotDotNet              = Snapshot,
+        SnapshotAgentType           = Snapshot
 	}
 
 	
@@ -178,6 +181,9 @@ namespace Microsoft.SqlServer.Replication
 		// The publication activation is complete because at least one 
 		//subscriber had been successfully activated.
 		Active = 2,
+		// a concurrent snapshot's transaction starts (subscriptions initiated) and ends (activated)
+		StartSnapshotTransaction = Initiated,
+		EndSnapshotTransaction = Active,
 	}
 	
 	/// <summary>
@@ -338,7 +344,100 @@ namespace Microsoft.SqlServer.Replication
 		DynamicSystemTableNativeBcp90ForLightweight = 0x000000d4, // 212
 		DynamicSystemTableCharBcp90ForLightweight   = 0x000000d5, // 213
 
-		SnapshotCommandBit            		= -2147483648 // 0x80000000
+		SnapshotCommandBit            		= -2147483648, // 0x80000000
+
+		TracerTokenCommand					= 0x002F, // 47
+
+		//
+		// The names the snapshot command managers use
+		//
+		// TransSnapshotCommandManager
+		AddCommand							= SqlCommand,
+		AddFileCommand						= SqlScript,
+		AddSchemaCommand					= Schema,
+		AddPreSnapshotFileCommand			= SytemPreSnapshotScript,
+		AddProceduralSchemaFileCommand		= StoredProcedureSchemaOnly,
+		AddIndexedViewSchemaFileCommand		= ViewSchemaOnly,
+		AddFunctionSchemaFileCommand		= UserDefinedFunctionSchemaOnly,
+		AddIndexedViewIndicesFileCommand	= ViewIndexesScript,
+		AddFullTextIndexFileCommand			= FullTextIndex,
+		AddSynchronizationCommand			= SyncTran,
+		SynchronizationInitializationCommand = SyncInit,
+		PopulateTableCommand				= SqlCommand,
+		ScriptAfterSnapshotWithRetryCommand	= DisableConstraintsTriggers,
+		BcpCommand							= NativeBcp,
+		BcpCharCommand						= CharBcp,
+		CreatePreSnapshotCommand			= PreSnapshotScript,
+		CreatePostSnapshotCommand			= PostSnapshotScript,
+
+		// HeterogeneousSnapshotCommandManager
+		READBCPFILE							= SqlScript,
+		CREATEBCPFILE						= CharBcp,
+		BCP									= NativeBcp,
+		ADD_HDR_IDX							= ViewIndexesScript,
+		SYNCTRAN_ON							= SyncInit,
+		BEGINSYNCTRAN						= SyncTran,
+		CMD_DEFERREDIDX_OFF					= DisableConstraintsTriggers,
+		CmdArtPosSync						= TracerTokenCommand,
+		PreSnapshotCommand					= SytemPreSnapshotScript,
+		ProcSchemaScript					= StoredProcedureSchemaOnly,
+		ViewSchemaScript					= ViewSchemaOnly,
+		FunctionSchemaScript				= UserDefinedFunctionSchemaOnly,
+		UserPreSnapshotScript				= PreSnapshotScript,
+		UserPostSnapshotScript				= PostSnapshotScript,
+
+		// MergeSnapshotCommandManager; a subset-filtered (dynamic) command carries the dynamic bit
+		CommandTypeSubsetFilter				= DynamicBcpBit,
+		CommandPublication					= Schema,
+		CommandTable						= SqlScript,
+		CommandView							= ViewSchemaOnly,
+		CommandProc							= StoredProcedureSchemaOnly,
+		CommandUdf							= UserDefinedFunctionSchemaOnly,
+		CommandTableIndex					= SqlScript,
+		CommandViewIndex					= ViewIndexesScript,
+		CommandTrigger						= TriggerScript,
+		CommandTableXProp					= ExtendedPropertiesScript,
+		CommandUdt							= UserDefinedDataType,
+		CommandUdtClr						= ClrUserDefinedDataType,
+		CommandXSDClr						= XmlSchemaCollection,
+		CommandAssembly						= Assembly,
+		CommandPartitionScheme				= PartitionScheme,
+		CommandPartitionFunction			= PartitionFunction,
+		CommandFullTextCatalog				= FullTextCatalogue,
+		CommandMergeSystemTableSchema		= SystemTable,
+		CommandReplInit						= SytemPreSnapshotScript,
+		CommandSnapshotValidationToken		= DynsnapValidationToken,
+		CommandPreSnapshotScript			= PreSnapshotScript,
+		CommandPostSnapshotScript			= PostSnapshotScript,
+		CommandBcpNative					= NativeBcp,
+		CommandBcpCharUnicode				= CharBcp,
+		CommandSystemTableBcp90				= SystemTableNativeBcp90,
+		CommandSystemTableBcp90ForGlobalOnly	= SystemTableNativeBcp90ForGlobalOnly,
+		CommandSystemTableBcp90ForLightweight	= SystemTableNativeBcp90ForLightweight,
+		CommandSystemTableBcp80UnicodeNonNative90Owner				= SystemTableCharBcp90,
+		CommandSystemTableBcp80UnicodeNonNative90OwnerGlobalOnly	= SystemTableCharBcp90ForGlobalOnly,
+		CommandSystemTableBcp80UnicodeNonNative90OwnerLightweight	= SystemTableCharBcp90ForLightweight,
+		CommandSystemTableBcp90SubsetFilter				= DynamicSystemTableNativeBcp90,
+		CommandSystemTableBcp90ForGlobalOnlySubsetFilter	= DynamicSystemTableNativeBcp90ForGlobalOnly,
+		CommandSystemTableBcp90ForLightweightSubsetFilter	= DynamicSystemTableNativeBcp90ForLightweight,
+		CommandSystemTableBcp80UnicodeNonNative90OwnerSubsetFilter				= DynamicSystemTableCharBcp90,
+		CommandSystemTableBcp80UnicodeNonNative90OwnerGlobalOlnlySubsetFilter	= DynamicSystemTableCharBcp90ForGlobalOnly,
+		CommandSystemTableBcp80UnicodeNonNative90OwnerLightweightSubsetFilter	= DynamicSystemTableCharBcp90ForLightweight,
+
+		// SqlServerSnapshotProvider's non-article objects
+		CMD_TYPE_DEFAULT					= SqlScript,
+		CMD_TYPE_CREATE_DEFAULT				= Default,
+		CMD_TYPE_CREATE_RULE				= Rule,
+		CMD_TYPE_CREATE_TYPE				= UserDefinedDataType,
+		CMD_TYPE_CREATE_UDT					= ClrUserDefinedDataType,
+		CMD_TYPE_CREATE_ASSEMBLY			= Assembly,
+		CMD_TYPE_CREATE_XMLSCHEMACOLLECTION	= XmlSchemaCollection,
+		CMD_TYPE_CREATE_PARTITIONFUNCTION	= PartitionFunction,
+		CMD_TYPE_CREATE_PARTITIONSCHEME		= PartitionScheme,
+		CMD_TYPE_CREATE_FULLTEXTCATALOG		= FullTextCatalogue,
+		CMD_TYPE_DROP_UDDTRULEDFLT			= DropPreYukonDependentObject,
+		CMD_TYPE_DROP_SCHEMAANDARTICLE		= DropYukonDependentObject,
+		CMD_TYPE_EXTPROP					= ExtendedPropertiesScript
 	}
 
 	/// <summary>
@@ -378,6 +477,11 @@ namespace Microsoft.SqlServer.Replication
 		// 3 means the snapshot has expired and now resides on
 		// timed storage or has been deleted.
 		SnapshotExpired,
+
+		NotAvailable = SnapshotNotReady,
+		Available = SnapshotReady,
+		ExpiredForOutOfDateSubscribers = SnapshotObsolete,
+		ExpiredForAllSubscribers = SnapshotExpired,
 	}
 
 	/// <summary>
@@ -400,7 +504,8 @@ namespace Microsoft.SqlServer.Replication
 		None,
 		ReplicationSupportOnly,
 		InitializeWithBackup,
-		InitializeFromLSN
+		InitializeFromLSN,
+		Concurrent
 	}
 
 	/// <summary>

@@ -41,7 +41,9 @@ namespace Microsoft.SqlServer.Replication.Snapshot
         INITSYNC_TASK_SYSBCP,
         INITSYNC_TASK_PUBGEN,
         INITSYNC_TASK_CFTGEN,
-        INITSYNC_TASK_PUBVW
+        INITSYNC_TASK_PUBVW,
+        // the publisher's row carrying the snapshot's whole workload
+        PseudoTaskWORKLOAD = INITSYNC_TASK_TOTAL
     };
 }
 

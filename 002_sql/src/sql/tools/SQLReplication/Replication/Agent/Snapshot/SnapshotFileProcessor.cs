@@ -14,7 +14,9 @@ namespace Microsoft.SqlServer.Replication.Snapshot
             CopyFile                        = 0x01,
             CompressFile                    = 0x02,
             DeleteSourceFileAfterProcessing = 0x04,
-            RemoveTargetFolderOnFailure     = 0x08
+            RemoveTargetFolderOnFailure     = 0x08,
+            DeleteOriginal                  = DeleteSourceFileAfterProcessing,
+            SkipIfExistsInArchive           = 0x10
         };
 
         const string                        cFlushCabinetFolder = "<<Flush cabinet folder>>";
