@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Data.SqlTypes;
 using System.Data.SqlClient;
-using Microsoft.SqlServer.Replication.AgentCore;
+using static Microsoft.SqlServer.Replication.AgentCore;
 
 namespace Microsoft.SqlServer.Replication.Snapshot
 {

@@ -6,7 +6,7 @@ using System.Text;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Replication;
-using Microsoft.SqlServer.Replication.AgentCore;
+using static Microsoft.SqlServer.Replication.AgentCore;
 using Microsoft.SqlServer.Replication.Snapshot.SqlServer;
 
 namespace Microsoft.SqlServer.Replication.Snapshot

@@ -25,7 +25,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 		ArrayList m_SmoLocalTreeList = null;
 		Hashtable m_ViewColumnCollectionLookup = null;
 		Server m_Server = null;
-        Microsoft.SqlServer.Replication.SqlServerVersionCracker m_ServerVersion = null;
+        Microsoft.SqlServer.Replication.SqlServerVersionCracker m_ServerVersion;
         public Microsoft.SqlServer.Replication.SqlServerVersionCracker ServerVersion
         {
             get

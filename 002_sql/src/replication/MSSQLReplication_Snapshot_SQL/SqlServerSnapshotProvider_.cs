@@ -13,6 +13,7 @@ using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Replication;
 using Microsoft.SqlServer.Replication.Snapshot.SqlServer;
+using static Microsoft.SqlServer.Replication.AgentCore;
 using ManagedBatchParser;
 
 #endregion

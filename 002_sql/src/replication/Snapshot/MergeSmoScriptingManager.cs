@@ -165,7 +165,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 
         protected override ArticleScriptingBundle GetTrimmedArticleScriptingBundle(ArticleScriptingBundle articleScriptingBundle)
         {
-            Article article = articleScriptingBundle.article;
+            Article article = (SqlServerSnapshotProvider.BaseArticleWrapper)articleScriptingBundle.article;
 
             switch (article.Type)
             {
@@ -633,7 +633,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 
         protected override void GenerateArticleScripts(ArticleScriptingBundle articleScriptingBundle)
         {
-            Article article = articleScriptingBundle.article;
+            Article article = (SqlServerSnapshotProvider.BaseArticleWrapper)articleScriptingBundle.article;
             Scripter scripter = articleScriptingBundle.scripter;
 
             this.LogMessage(StringResources.GeneratingSchemaScripts, articleScriptingBundle.article.Name);

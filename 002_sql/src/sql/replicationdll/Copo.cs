@@ -8,15 +8,13 @@ using System.Runtime.Remoting;
 using System.Text;
 
 using Microsoft.SqlServer.Replication;
-using Microsoft.SqlServer.Replication.SnapshotProvider;
+using static Microsoft.SqlServer.Replication.Snapshot.SnapshotProvider;
 
-using Microsoft.SqlServer.Replication.AgentCore;
-using ReplicationException = Microsoft.SqlServer.Replication.ReplicationException;
+using static Microsoft.SqlServer.Replication.AgentCore;
 
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 
-using Utils = Microsoft.SqlServer.Management.Common.Utils;
 
 namespace Microsoft.SqlServer.Replication.Snapshot
 {

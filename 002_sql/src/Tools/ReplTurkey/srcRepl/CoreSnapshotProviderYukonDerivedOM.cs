@@ -8,11 +8,8 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 	using System.Security.Cryptography;
 	using System.Text;
 	using System.Threading;
-	using Metadata = Microsoft.SqlServer.Replication.Metadata;
 	using Utilities = Microsoft.SqlServer.Replication.Utilities;
 	using MSReplication = Microsoft.SqlServer.Replication;
-	using MSReplicationAdmin = Microsoft.SqlServer.Replication.ReplicationServerSide;
-	using MSReplicationDBManagement = Microsoft.SqlServer.Replication.ReplicationDBManagement;
 	using Microsoft.SqlServer.Server;
 	using StringBuilder = System.Text.StringBuilder;
 

@@ -9,11 +9,8 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 	using System.Runtime.CompilerServices;
 	using System.Security.Cryptography;
 	using System.Text;
-	using Metadata = Microsoft.SqlServer.Replication.Metadata;
 	using Utilities = Microsoft.SqlServer.Replication.Utilities;
 	using MSReplication = Microsoft.SqlServer.Replication;
-	using MSReplicationAdmin = Microsoft.SqlServer.Replication.ReplicationServerSide;
-	using MSReplicationDBManagement = Microsoft.SqlServer.Replication.ReplicationDBManagement;
 	using Microsoft.SqlServer.Server;
 	using StringBuilder = System.Text.StringBuilder;
 

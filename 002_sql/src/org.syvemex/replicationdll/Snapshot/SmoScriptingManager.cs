@@ -82,7 +82,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 
             // CR#108983, always prefetch defaults and rules, only useful for schemaOption pulls
             database.PrefetchObjects(typeof(Default), true);
-            database.PrefetchObjects(typeof(Rule), true);
+            database.PrefetchObjects(typeof(Microsoft.SqlServer.Management.Smo.Rule), true);
 
             // CR#108932, save 1.7 seconds on Northwind database if there are no UDF articles
             // otherwise, this prefetch would cost 3.3 seconds

@@ -6,7 +6,7 @@ using System.Text;
 using System.IO;
 using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Replication;
-using Microsoft.SqlServer.Replication.AgentCore;
+using static Microsoft.SqlServer.Replication.AgentCore;
 using Microsoft.SqlServer.Replication.Snapshot;
 
 namespace Microsoft.SqlServer.Replication.Snapshot

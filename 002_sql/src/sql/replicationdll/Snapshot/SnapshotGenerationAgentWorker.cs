@@ -3,14 +3,9 @@ using System.Data.SqlClient;
 using System.Runtime.InteropServices;
 using System.Xml.Serialization;
 
-using Microsoft.SqlServer.Replication.AgentCore;
-using Microsoft.SqlServer.Replication.BusinessLogicSupport;
+using static Microsoft.SqlServer.Replication.AgentCore;
 using Microsoft.SqlServer.Replication.Snapshot;
 using Microsoft.Win32;
-using MSReplTools = Microsoft.SqlServer.Replication.BusinessLogicSupport.MSReplTools;
-using Utils = Microsoft.SqlServer.Replication.BusinessLogicSupport.Utils;
-using ArticleProperties = Microsoft.SqlServer.Replication.BusinessLogicSupport.ArticleProperties;
-using MergeArticleProperties = Microsoft.SqlServer.Replication.BusinessLogicSupport.MergeArticleProperties;
 
 namespace Microsoft.SqlServer.Replication.Snapshot
 {

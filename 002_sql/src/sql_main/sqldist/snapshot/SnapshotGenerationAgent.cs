@@ -9,7 +9,6 @@ using System.Threading;
 using System.IO;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
-using Microsoft.SqlServer.Management.Smo.Agent;
 
 namespace Microsoft.SqlServer.Replication.Snapshot
 {

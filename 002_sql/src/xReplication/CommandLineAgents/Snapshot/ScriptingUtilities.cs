@@ -6,7 +6,7 @@ using System.Text;
 
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
-using Microsoft.SqlServer.Replication.AgentCore;
+using static Microsoft.SqlServer.Replication.AgentCore;
 
 namespace Microsoft.SqlServer.Replication.Snapshot
 {

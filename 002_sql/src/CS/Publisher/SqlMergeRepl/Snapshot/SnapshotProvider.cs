@@ -3,7 +3,7 @@ using System.IO;
 using System.Globalization;
 using System.Data.SqlClient;
 using System.Text;
-using Microsoft.SqlServer.Replication.AgentCore;
+using static Microsoft.SqlServer.Replication.AgentCore;
 namespace Microsoft.SqlServer.Replication.Snapshot
 {
     internal abstract class SnapshotProvider

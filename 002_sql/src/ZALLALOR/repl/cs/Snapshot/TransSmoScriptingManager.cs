@@ -7,6 +7,7 @@ using System.IO;
 using System.Collections;
 using System.Globalization;
 using Microsoft.SqlServer.Management.Common;
+using static Microsoft.SqlServer.Replication.Snapshot.SqlServerSnapshotProvider;
 
 namespace Microsoft.SqlServer.Replication.Snapshot
 {
@@ -798,7 +799,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
         {
             Microsoft.SqlServer.Management.Smo.Scripter     scripter = articleScriptingBundle.scripter;
             Microsoft.SqlServer.Management.Smo.Table         smoTable = (Microsoft.SqlServer.Management.Smo.Table)articleScriptingBundle.smoObject;
-            BaseArticleWrapper                          articleWrapper = articleScriptingBundle.article;
+            BaseArticleWrapper                          articleWrapper = (BaseArticleWrapper)articleScriptingBundle.article;
             Article                                     article = (Article )articleWrapper;
 
             // If the article is using binary types in place of text types, script without identity property.

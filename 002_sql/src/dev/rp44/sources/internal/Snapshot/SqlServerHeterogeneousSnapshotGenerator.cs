@@ -7,7 +7,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 
 using Microsoft.SqlServer.Replication;
-using Microsoft.SqlServer.Replication.AgentCore;
+using static Microsoft.SqlServer.Replication.AgentCore;
 
 namespace Microsoft.SqlServer.Replication.Snapshot
 {

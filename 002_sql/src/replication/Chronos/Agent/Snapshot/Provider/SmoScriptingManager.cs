@@ -15,7 +15,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
         protected const string UnspecifiedSchemaIndicator = "]U.\"]N.\"]S.\"]P\"]E.\"]C.\"]I.\"]F.\"]I.\"]E.\"]D.\"]S.\"]C.\"]H.\"]E.\"]M.\"]A.\"]I.\"]N.\"]D.\"]I.\"]C.\"]A.\"]T.\"]O.\"]R.\"] .\"] .\"] .\"] .\"] .\"] .\"";
 
         private SqlServerSnapshotProvider m_SqlServerSnapshotProvider;
-        protected Server m_SmoServer;
+        protected Microsoft.SqlServer.Management.Smo.Server m_SmoServer;
         private CheckConstraintColumnsAnalysisParameters m_CurrentCheckConstraintColumnsAnalysisParameters;
         private SqlConnection m_AuxiliaryPublisherConnection;
         private ulong m_ScratchObjectCount;

@@ -389,7 +389,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
         /// </summary>
         /// <param name="categories">The categories that define the context of this timer</param>
         /// <returns>A new instance of PerformanceTimer.</returns>
-        public PerformanceTimer CreatePerformanceTimer(string[] categories)
+        public PerformanceTimer CreatePerformanceTimer(params string[] categories)
         {
             return CreatePerformanceTimer(categories, true, null);
         }
@@ -403,7 +403,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 		/// <param name="categories"></param>		
 		/// <returns>A new PerformanceTimer object that represents all timers having the
 		/// category specified by 'categories'.</returns>
-		public PerformanceTimer GetRolledUpTimerOnSpecifiedCategories(string [] categories)
+		public PerformanceTimer GetRolledUpTimerOnSpecifiedCategories(params string [] categories)
 		{
 			TimeSpan durationAll = new TimeSpan(0);
 			string workUnitType  = null;

@@ -12,7 +12,7 @@ using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Management.Common;
 
 using Microsoft.SqlServer.Replication;
-using Microsoft.SqlServer.Replication.AgentCore;
+using static Microsoft.SqlServer.Replication.AgentCore;
 
 using SqlDataReader                 = System.Data.SqlClient.SqlDataReader;
 using SqlCommand                    = System.Data.SqlClient.SqlCommand;

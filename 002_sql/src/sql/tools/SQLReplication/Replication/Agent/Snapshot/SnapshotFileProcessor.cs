@@ -2,7 +2,7 @@ using System;
 using System.IO;
 
 using Microsoft.SqlServer.Replication;
-using Microsoft.SqlServer.Replication.AgentCore;
+using static Microsoft.SqlServer.Replication.AgentCore;
 
 namespace Microsoft.SqlServer.Replication.Snapshot
 {
