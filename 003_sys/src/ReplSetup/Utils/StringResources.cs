@@ -43,6 +43,15 @@ namespace Microsoft.SqlServer.Replication {
 		//==================================================================================
 		internal static ResourceManager resourceManager = new ResourceManager("ReplAgentCore", Assembly.GetExecutingAssembly());
 
+		// The part suffix of the merge contents bcp messages; {0} is the part number.
+		internal static string PartNumber
+		{
+			get
+			{
+				return resourceManager.GetString("PartNumber", System.Globalization.CultureInfo.CurrentCulture);
+			}
+		}
+
 		internal static Cache nativeResourceLoaderCache =
 			new Cache(new CacheableNativeResourceStringLoader(new NativeResourceStringLoader()));
 		//.............. evaluate messages ..............
