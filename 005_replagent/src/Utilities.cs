@@ -19,6 +19,10 @@ namespace Microsoft.SqlServer.Replication
 	{
 		#region fields, delegates 
 
+		// the publisher's procedures that record an article's conflict table and its script
+		internal const string cSpMSSetConflictTable = "sp_MSsetconflicttable";
+		internal const string cSpMSSetConflictScript = "sp_MSsetconflictscript";
+
 		/// <summary>
 		/// Version object with all elements set to zero
 		/// </summary>

@@ -19,6 +19,10 @@ namespace Microsoft.SqlServer.Replication {
             m_AgentCore = agentCore;
         }
 
+        public ServerConnectionEmulator(AgentCore agentCore, string connectionString) : this(agentCore) {
+            ConnectionString = connectionString;
+        }
+
 
         internal AgentCore AgentCore {
             get {

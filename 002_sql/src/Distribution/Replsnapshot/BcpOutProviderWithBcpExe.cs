@@ -52,6 +52,81 @@ namespace Microsoft.SqlServer.Replication.Snapshot.SqlServer
             return BcpOut(strBcpObjectName, strBcpObjectOwner, "", 
                            fUnicodeConversion, strDataFile, strLoadOrderingHint);
         }
+        public long BcpOut(string strBcpObjectName, string strBcpObjectOwner,
+                           string strQualifiedBaseBcpObjectName, bool fUnicodeConversion,
+                           string strDataFile, string strLoadOrderingHint)
+        {
+            string strArguments = FormatBCPArguments(strBcpObjectName, strBcpObjectOwner, strDataFile);
+
+            // a load ordering hint "ORDER( [c1],[c2] ASC)" needs the rows in that order: queryout
+            if (!Utilities.IsEmptyString(strLoadOrderingHint))
+            {
+                int open = strLoadOrderingHint.IndexOf('(');
+                int close = strLoadOrderingHint.LastIndexOf(')');
+                if (open > 0 && close > open + 1)
+                {
+                    StringBuilder query = new StringBuilder("SELECT * FROM ");
+                    query.Append(Utilities.SquareBracketQuoteIdentifier(m_SnapshotProvider.m_SnapshotGenerationAgent.PublisherDatabase));
+                    query.Append(".");
+                    if (!Utilities.IsEmptyString(strBcpObjectOwner))
+                        query.Append(Utilities.SquareBracketQuoteIdentifier(strBcpObjectOwner));
+                    query.Append(".");
+                    query.Append(Utilities.SquareBracketQuoteIdentifier(strBcpObjectName));
+                    query.Append(" ORDER BY ");
+                    query.Append(strLoadOrderingHint.Substring(open + 1, close - open - 1).Trim());
+                    int outIndex = strArguments.IndexOf(" out ", System.StringComparison.Ordinal);
+                    strArguments = Utilities.DoubleQuoteIdentifier(query.ToString()) + " queryout"
+                                   + strArguments.Substring(outIndex + " out".Length);
+                }
+            }
+            strArguments += " -a" + m_SnapshotProvider.m_SnapshotGenerationAgent.PacketSize.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+            using (System.Diagnostics.Process process = new System.Diagnostics.Process())
+            {
+                process.StartInfo.FileName = FormatBCPExePath();
+                process.StartInfo.Arguments = strArguments;
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.CreateNoWindow = true;
+                process.StartInfo.RedirectStandardOutput = true;
+                process.StartInfo.RedirectStandardError = true;
+
+                StringBuilder errors = new StringBuilder();
+                string strOutput;
+                process.ErrorDataReceived += delegate(object sender, System.Diagnostics.DataReceivedEventArgs e)
+                {
+                    if (e.Data != null)
+                        lock (errors) errors.AppendLine(e.Data);
+                };
+                process.Start();
+                CancellableOperationStore.SetCurrentThreadCancellableOperation(
+                    new CancellableSpawnedProcessWrapper(process));
+                try
+                {
+                    process.BeginErrorReadLine();
+                    strOutput = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                }
+                finally
+                {
+                    CancellableOperationStore.ResetCurrentThreadCancellableOperation();
+                }
+
+                // bcp ends with "<n> rows copied."
+                System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(
+                    strOutput, @"^\s*(\d+) rows copied", System.Text.RegularExpressions.RegexOptions.Multiline);
+                if (process.ExitCode != 0 || !match.Success)
+                {
+                    string strErrors;
+                    lock (errors)
+                        strErrors = errors.ToString();
+                    throw new ReplicationAgentException(MessageStatus.Fail,
+                        StringResources.REPL_BADOUTBCP.MessageCode,
+                        StringResources.REPL_BADOUTBCP.FormatResourceString(strBcpObjectName)
+                        + System.Environment.NewLine + strOutput + strErrors);
+                }
+                return long.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+            }
+        }
         private string FormatBCPExePath()
         {
             string strVerSpecificRootDir =

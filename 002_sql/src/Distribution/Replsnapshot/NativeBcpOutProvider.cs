@@ -71,7 +71,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot.SqlServer
 			m_FieldDelimiter = Encoding.Unicode.GetBytes(strFieldTerminator);
 			m_RowDelimiter = Encoding.Unicode.GetBytes(strRowTerminator);
 
-			SwitchableMutex mutex = Utilities.PlaceHolderMutex;
+			SwitchableMutex mutex = new SwitchableMutex(false);
 			ServerNameParameter server = new ServerNameParameter(mutex, "Publisher");
 			server.Set(Utilities.IsEmptyString(strServer) ? strPublisher : strServer);
 			StringParameter database = new StringParameter(mutex);
@@ -155,15 +155,16 @@ namespace Microsoft.SqlServer.Replication.Snapshot.SqlServer
 				{
 					return BcpOutQuery(strQuery, strBcpObjectName, fUnicodeConversion, strDataFile);
 				}
-				catch (SqlException e)
+				catch (SqlException e) when (e.Number == cSqlDeadlockVictim && attempt <= cDeadlockRetries)
 				{
-					if (e.Number != cSqlDeadlockVictim || attempt > cDeadlockRetries)
-					{
-						m_LogMessage(StringResources.REPL_BADOUTBCP, strBcpObjectName);
-						throw;
-					}
-					m_LogMessage(StringResources.BcpOutDeadlockVictim, strBcpObjectName, attempt);
-					Thread.Sleep(attempt * 1000);
+					m_LogMessage(StringResources.BcpOutDeadlockVictim, strBcpObjectName,
+						Constants.cDeadlockRetryDelay / 1000);
+					Thread.Sleep(Constants.cDeadlockRetryDelay);
+				}
+				catch (Exception)
+				{
+					m_LogMessage(StringResources.REPL_BADOUTBCP, strBcpObjectName);
+					throw;
 				}
 			}
 		}

@@ -39,6 +39,10 @@ namespace Microsoft.SqlServer.Replication.Snapshot
             {
                 get;
             }
+            ArticleOptions Type
+            {
+                get;
+            }
         }
 
         /// <summary>
@@ -128,6 +132,10 @@ namespace Microsoft.SqlServer.Replication.Snapshot
             public override ArticleOptions Type
             {
                 get {return m_Article.Type;}
+            }
+            public CreationScriptOptions SchemaOption
+            {
+                get {return m_Article.SchemaOption;}
             }
 
             private bool IsTransArticle
@@ -352,6 +360,11 @@ namespace Microsoft.SqlServer.Replication.Snapshot
             public bool IsArticleObject 
             {
                 get{return false;}
+            }
+
+            public ArticleOptions Type
+            {
+                get {throw new InvalidOperationException();}
             }
 
             public bool IsReferenced 
@@ -883,7 +896,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                 this.m_SnapshotGenerationAgent, 
                 Utilities.GetSqlConnectionString(m_SnapshotGenerationAgent.m_AgentName,
                                                  m_SnapshotGenerationAgent.m_Publisher,
-                                                 m_SnapshotGenerationAgent.m_Mutex,
+                                                 new StringParameter(m_SnapshotGenerationAgent.m_Mutex),
                                                  m_SnapshotGenerationAgent.m_PublisherSecurityMode,
                                                  m_SnapshotGenerationAgent.m_PublisherLogin,
                                                  m_SnapshotGenerationAgent.m_PublisherPassword,

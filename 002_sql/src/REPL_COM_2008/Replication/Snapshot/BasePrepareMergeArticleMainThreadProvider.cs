@@ -6,7 +6,7 @@ using System.Data.SqlClient;
 
 namespace Microsoft.SqlServer.Replication.Snapshot
 {
-    internal abstract class BasePrepareMergeArticleMainThreadProvider : PrepareMergeArticleThreadProvider, IMainWorkerThreadProvider
+    internal abstract class BasePrepareMergeArticleMainThreadProvider : PrepareMergeArticleThreadProvider, ISphinxPrepareMergeArticlesMainThreadProvider
     {
         //
         // The data members.

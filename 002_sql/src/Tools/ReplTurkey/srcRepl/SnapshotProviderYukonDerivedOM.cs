@@ -73,6 +73,12 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 			m_IncrementalContentsBcpWorkItemList = incrementalContentsBcpWorkItemList;
 		}
 
+		// the work items: the merge contents parts, then the incremental contents
+		public IEnumerator GetEnumerator()
+		{
+			return new ChainedEnumerator(m_MergeContentsBcpWorkItemList.GetEnumerator(), m_IncrementalContentsBcpWorkItemList.GetEnumerator());
+		}
+
 		public IWorkerThreadProvider CreateWorkerThreadProvider()
 		{
 			return new MergeContentsBcpOutThreadProvider(m_SnapshotProvider, m_SnapshotProvider.InstantiateBcpOutProvider (String.Format(CultureInfo.InvariantCulture, "Auxiliary snapshot merge contents bcp connection #{0} for publication {1}", (ulong)m_SequenceNumberDispenser, Utilities.ContractStringToFit(m_SnapshotProvider.m_BasePublication.Name, 31))));

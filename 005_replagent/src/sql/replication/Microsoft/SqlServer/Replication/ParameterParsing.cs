@@ -63,6 +63,8 @@ namespace Microsoft.SqlServer.Replication
 
         public static implicit operator string(StringParameter Parameter) { return Parameter.m_strValue; }
 
+        public string Value { get { return m_strValue; } }
+
 		#endregion
     }
 
