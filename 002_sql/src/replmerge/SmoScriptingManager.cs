@@ -68,6 +68,9 @@ namespace Microsoft.SqlServer.Replication.Snapshot {
                     bool hasMore = m_SortedDependencyNodeEnumerator.MoveNext();
                     return hasMore;
                 }
+
+                // the sorted collection's items are the objects' Urns
+                public object Current{get{return m_SortedDependencyNodeEnumerator.Current;}}
             }
 
             Microsoft.SqlServer.Management.Smo.DependencyCollection     m_SortedDependencyCollection;
