@@ -19,4 +19,5 @@ using System.Security.Permissions;
 // and "{Major}.{Minor}.{Build}.*" will update just the revision.
 
 [assembly: AssemblyVersion("1.0.*")]
+[assembly: AssemblyFileVersion("9.00.3068.26")]
 [assembly: InternalsVisibleTo("Tests")]

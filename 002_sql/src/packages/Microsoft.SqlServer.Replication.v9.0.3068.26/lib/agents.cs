@@ -150,6 +150,68 @@ namespace Microsoft.SqlServer.Replication {
         }
 
 		/// <summary>
+		/// The parameters the agent takes by name: AgentCore's and its own
+		/// </summary>
+		public override System.Collections.IEnumerable NameParameterPairCollection {
+			get {
+				if (CachedNameParameterPairCollection == null) {
+					System.Collections.ArrayList nameParameterPairs = new System.Collections.ArrayList((System.Collections.ICollection)BaseNameParameterPairCollection);
+					nameParameterPairs.AddRange(new NameParameterPair[] {
+						new NameParameterPair(NonLocalizableStrings.cPublisherParam, m_Publisher),
+						new NameParameterPair(NonLocalizableStrings.cPublisherDBParam, m_PublisherDatabase),
+						new NameParameterPair(NonLocalizableStrings.cPublicationParam, m_Publication),
+						new NameParameterPair(NonLocalizableStrings.cReplicationTypeParam, m_ReplicationType),
+						new NameParameterPair(NonLocalizableStrings.cPublisherSecurityModeParam, m_PublisherSecurityMode),
+						new NameParameterPair(NonLocalizableStrings.cPublisherLoginParam, m_PublisherLogin),
+						new NameParameterPair(NonLocalizableStrings.cPublisherPasswordParam, m_PublisherPassword),
+						new NameParameterPair(NonLocalizableStrings.cPublisherEncryptedPasswordParam, m_PublisherPassword),
+						new NameParameterPair(NonLocalizableStrings.cPublisherTypeParam, m_PublisherType),
+						new NameParameterPair(NonLocalizableStrings.cDistributorParam, m_Distributor),
+						new NameParameterPair(NonLocalizableStrings.cDistributionDBParam, m_DistributionDB),
+						new NameParameterPair(NonLocalizableStrings.cDistributorSecurityModeParam, m_DistributorSecurityMode),
+						new NameParameterPair(NonLocalizableStrings.cDistributorLoginParam, m_DistributorLogin),
+						new NameParameterPair(NonLocalizableStrings.cDistributorPasswordParam, m_DistributorPassword),
+						new NameParameterPair(NonLocalizableStrings.cDistributorEncryptedPasswordParam, m_DistributorPassword),
+						new NameParameterPair(NonLocalizableStrings.cMaxNetworkOptimizationParam, m_MaxNetworkOptimization),
+						new NameParameterPair(NonLocalizableStrings.c70SubscribersParam, m_70Subscribers),
+						new NameParameterPair(NonLocalizableStrings.cUsePerArticleContentsViewParam, m_UsePerArticleContentsView),
+						new NameParameterPair(NonLocalizableStrings.cDynamicSnapshotLocationParam, m_DynamicSnapshotLocation),
+						new NameParameterPair(NonLocalizableStrings.cDynamicFilterLoginParam, m_DynamicFilterLogin),
+						new NameParameterPair(NonLocalizableStrings.cDynamicFilterHostNameParam, m_DynamicFilterHostName),
+						new NameParameterPair(NonLocalizableStrings.cStartQueueTimeoutParam, m_StartQueueTimeout),
+						new NameParameterPair(NonLocalizableStrings.cOnetimeDynamicSnapshotParam, m_OnetimeDynamicSnapshot),
+						new NameParameterPair(NonLocalizableStrings.cMaxBcpThreadsParam, m_MaxBcpThreads),
+						new NameParameterPair(NonLocalizableStrings.cBcpBatchSizeParam, m_BcpBatchSize),
+						new NameParameterPair(NonLocalizableStrings.cRowDelimiterParam, m_RowDelimiter),
+						new NameParameterPair(NonLocalizableStrings.cFieldDelimiterParam, m_FieldDelimiter),
+						new NameParameterPair(NonLocalizableStrings.cForceOdbcBcpParam, m_ForceOdbcBcp),
+						new NameParameterPair(NonLocalizableStrings.cForceOleDbBcpParam, m_ForceOleDbBcp),
+						new NameParameterPair(NonLocalizableStrings.cNoBcpDataParam, m_NoBcpData),
+						new NameParameterPair(NonLocalizableStrings.cDoBcpStressParam, m_DoBcpStress),
+						new NameParameterPair(NonLocalizableStrings.cTaskIdParam, m_TaskID),
+						new NameParameterPair(NonLocalizableStrings.cCancelPointNameParam, m_CancelPointName),
+						new NameParameterPair(NonLocalizableStrings.cDisableAdaptiveTableLockingParam, m_DisableAdaptiveTableLocking),
+						new NameParameterPair(NonLocalizableStrings.cDeadlockSimulationSequenceParam, m_DeadlockSimulationSequence),
+						new NameParameterPair(NonLocalizableStrings.cScriptingTargetServerVersionParam, m_ScriptingTargetServerVersion),
+						new NameParameterPair(NonLocalizableStrings.cArticleDependenciesAnalysisMethodParam, m_ArticleDependenciesAnalysisMethod),
+						new NameParameterPair(NonLocalizableStrings.cNoViewDependenciesRefreshParam, m_NoViewDependenciesRefresh),
+						new NameParameterPair(NonLocalizableStrings.cPrefetchTablesParam, m_PrefetchTables),
+						new NameParameterPair(NonLocalizableStrings.cPrefetchViewsParam, m_PrefetchViews),
+						new NameParameterPair(NonLocalizableStrings.cPrefetchStoredProceduresParam, m_PrefetchStoredProcedures),
+						new NameParameterPair(NonLocalizableStrings.cPrefetchUserDefinedFunctionsParam, m_PrefetchUserDefinedFunctions),
+						new NameParameterPair(NonLocalizableStrings.cPrefetchUserDefinedAggregatesParam, m_PrefetchUserDefinedAggregates),
+						new NameParameterPair(NonLocalizableStrings.cDeferFullTextIndexCreationParam, m_DeferFullTextIndexCreation),
+						new NameParameterPair(NonLocalizableStrings.cDisableViewDepenedenciesReevaluationParam, m_DisableViewDependenciesReevaluation),
+						new NameParameterPair(NonLocalizableStrings.cDisableFunctionDependenciesReevaluationParam, m_DisableFunctionDependenciesReevaluation),
+						new NameParameterPair(NonLocalizableStrings.cEnableStoredProcedureDependenciesReevaluationParam, m_EnableStoredProcedureDependenciesReevaluation)
+					});
+					CachedNameParameterPairCollection = nameParameterPairs;
+				}
+				return CachedNameParameterPairCollection;
+			}
+		}
+
+		/// <summary>
 		/// Returns URL-link that contains help about agent usage
 		/// </summary>
 		public override string Usage {
