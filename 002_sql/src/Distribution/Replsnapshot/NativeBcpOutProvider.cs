@@ -208,7 +208,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot.SqlServer
 				? strName : Utilities.SquareBracketQuoteIdentifier(strName);
 		}
 
-		static string UnescapeDelimiter(string strDelimiter)
+		internal static string UnescapeDelimiter(string strDelimiter)
 		{
 			if (strDelimiter == null)
 				return "";
@@ -361,7 +361,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot.SqlServer
 			return ValueBytes(reader.GetValue(i));
 		}
 
-		static byte[] ValueBytes(object value)
+		internal static byte[] ValueBytes(object value)
 		{
 			if (value is byte[]) return (byte[])value;
 			if (value is string) return Encoding.Unicode.GetBytes((string)value);
