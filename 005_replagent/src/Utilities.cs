@@ -284,8 +284,8 @@ namespace Microsoft.SqlServer.Replication
 														string		strPath
 														)
 		{
-		if (strPath[strPath.Length - 1] != '\\')
-			return strPath + "\\";
+		if (strPath[strPath.Length - 1] != Path.DirectorySeparatorChar)
+			return strPath + Path.DirectorySeparatorChar;
 
 		return strPath;
 		}

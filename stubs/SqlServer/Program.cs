@@ -45,6 +45,7 @@
 //                                    smallmoney datetime smalldatetime decimal(p,s) numeric(p,s) uniqueidentifier
 //                                    nvarchar(n|max) nchar(n) varchar(n|max) char(n) varbinary(n|max) binary(n)
 //                                    sysname sql_variant (holding text). :TYPE alone is an unnamed column; [a b]:int
+//                                    A ! after the type (id:int!) makes the column NOT NULL; else it is nullable
 //   row V1|V2|...                    a row; values trimmed; NULL is NULL; \| \\ \n \r \t \s (blank); \NULL is the
 //                                    text NULL; binary as 0x...; datetime as 2026-01-31 12:00:00.000
 //   error NUMBER CLASS [state=N] MESSAGE   an error (class 11..25) at this point of the answer

@@ -220,7 +220,9 @@ namespace SqlServerStandIn
 									throw new FormatException("column '" + column + "' is name:type");
 								}
 								set.Names.Add(column.Substring(0, colon).Trim('[', ']'));
-								set.Types.Add(SqlType.Parse(column.Substring(colon + 1)));
+								string type = column.Substring(colon + 1);
+								set.Types.Add(SqlType.Parse(type.TrimEnd('!')));
+								set.Types[set.Types.Count - 1].NotNull = type.EndsWith("!");
 							}
 							entry.Items.Add(set);
 							break;

@@ -582,7 +582,7 @@ namespace SqlServerStandIn
 						for (int c = 0; c < set.Types.Count; c++)
 						{
 							answer.Int32(0);
-							answer.UInt16(0x0001);
+							answer.UInt16(set.Types[c].NotNull ? 0x0000 : 0x0001);
 							set.Types[c].Write(answer);
 							answer.BVarChar(set.Names[c]);
 						}

@@ -19,6 +19,8 @@ namespace SqlServerStandIn
 		public byte Scale;
 		public byte[] Collation;
 		public string Name;
+		// A column declared NOT NULL (TYPE! in a columns line).
+		public bool NotNull;
 
 		const byte Null = 0x1F, TinyInt = 0x30, Bit = 0x32, SmallInt = 0x34, Int = 0x38, SmallDateTime = 0x3A, Real = 0x3B, Money = 0x3C,
 			DateTime = 0x3D, Float = 0x3E, SmallMoney = 0x7A, BigInt = 0x7F, Guid = 0x24, IntN = 0x26, BitN = 0x68, DecimalN = 0x6A,
@@ -144,9 +146,31 @@ namespace SqlServerStandIn
 			return t;
 		}
 
+		// A NOT NULL int, bit, float, money or datetime column goes as SQL Server sends it: in its fixed-length type.
+		byte FixedToken
+		{
+			get
+			{
+				switch (NotNull ? Token : (byte)0)
+				{
+					case IntN: return Length == 1 ? TinyInt : Length == 2 ? SmallInt : Length == 4 ? Int : BigInt;
+					case BitN: return Bit;
+					case FloatN: return Length == 4 ? Real : Float;
+					case MoneyN: return Length == 4 ? SmallMoney : Money;
+					case DateTimeN: return Length == 4 ? SmallDateTime : DateTime;
+				}
+				return 0;
+			}
+		}
+
 		// TYPE_INFO of a column or a return value.
 		public void Write(TdsWriter w)
 		{
+			if (FixedToken != 0)
+			{
+				w.Byte(FixedToken);
+				return;
+			}
 			w.Byte(Token);
 			switch (Token)
 			{
@@ -328,7 +352,10 @@ namespace SqlServerStandIn
 						return;
 					}
 					byte[] value = Encode(text);
-					w.Byte(value.Length);
+					if (FixedToken == 0)
+					{
+						w.Byte(value.Length);
+					}
 					w.Bytes(value);
 					return;
 				default:

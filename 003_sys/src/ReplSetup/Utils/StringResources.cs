@@ -452,7 +452,7 @@ namespace Microsoft.SqlServer.Replication {
 		public static TaggedStringResource AgentHistoryStartup =
 			new TaggedStringResource(
 				cInformationalBase + 5,
-				MessageTarget.Output & ~MessageTarget.History, 
+				MessageTarget.Output, 
 				defaultVerboseLevels, 
 				MessageStatus.Start, 
 				"AgentHistoryStartup");

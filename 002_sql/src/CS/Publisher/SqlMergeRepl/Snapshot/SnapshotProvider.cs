@@ -700,7 +700,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
         internal bool IsOldSnapshotFolderValid(string strOldSnapshotFolder)
         {
             CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
-            const string strTemplate = "\\{0}_{1}_{2}\\";
+            string strTemplate = Path.DirectorySeparatorChar + "{0}_{1}_{2}" + Path.DirectorySeparatorChar;
             string strPublicationDBFolderTemplate = string.Format(culture, strTemplate,
                     SnapshotProvider.GenerateShorterFilePrefix(m_SnapshotGenerationAgent.m_Publisher,
                     cMaxPubDirComponentLen).Replace("\\", "$"),
@@ -722,8 +722,8 @@ namespace Microsoft.SqlServer.Replication.Snapshot
             string strTheRelevantPortion =
                 strOldSnapshotFolder.Substring(strOldSnapshotFolder.Length - snapshotFolderLen, snapshotFolderLen);
 
-            if ((String.Compare(strTheRelevantPortion, 0, "\\unc", 0, 4, true, culture) != 0) &&
-                (String.Compare(strTheRelevantPortion, 0, "\\ftp", 0, 4, true, culture) != 0))
+            if ((String.Compare(strTheRelevantPortion, 0, Path.DirectorySeparatorChar + "unc", 0, 4, true, culture) != 0) &&
+                (String.Compare(strTheRelevantPortion, 0, Path.DirectorySeparatorChar + "ftp", 0, 4, true, culture) != 0))
             {
                 return false;
             }
@@ -745,7 +745,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                 }
             }
 
-            if (strTheRelevantPortion[strTheRelevantPortion.Length - 1] != '\\')
+            if (strTheRelevantPortion[strTheRelevantPortion.Length - 1] != Path.DirectorySeparatorChar)
             {
                 return false;
             }
@@ -758,7 +758,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 
             if (!GeneratingDynamicSnapshot)
             {
-                const string strTemplate = "{0}\\{1}_{2}_{3}\\{4}\\";
+                string strTemplate = "{0}" + Path.DirectorySeparatorChar + "{1}_{2}_{3}" + Path.DirectorySeparatorChar + "{4}" + Path.DirectorySeparatorChar;
                 string strPublicationDBFolderTemplate = String.Format(culture, strTemplate,
                         m_BasePublication.InternetEnabled ? "ftp" : "unc",
                         SnapshotProvider.GenerateShorterFilePrefix(m_SnapshotGenerationAgent.m_Publisher,
@@ -775,7 +775,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                         m_SnapshotGenerationAgent.m_WorkingDirectory.Trim() +
                         ((m_SnapshotGenerationAgent.m_WorkingDirectory[
                         (m_SnapshotGenerationAgent.m_WorkingDirectory.Trim().Length -
-                        1)] == '\\') ? "" : "\\") +
+                        1)] == Path.DirectorySeparatorChar) ? "" : Path.DirectorySeparatorChar.ToString()) +
                         strPublicationDBFolderTemplate;
 
                     m_MappedWorkingDirectory =
@@ -805,7 +805,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                     m_FullAltSnapshotFolder =
                         m_BasePublication.AltSnapshotFolder.Trim() +
                         ((m_BasePublication.AltSnapshotFolder[
-                        (m_BasePublication.AltSnapshotFolder.Trim().Length - 1)] == '\\') ? "" : "\\") +
+                        (m_BasePublication.AltSnapshotFolder.Trim().Length - 1)] == Path.DirectorySeparatorChar) ? "" : Path.DirectorySeparatorChar.ToString()) +
                         strPublicationDBFolderTemplate;
 
                     m_MappedAltSnapshotFolder =
