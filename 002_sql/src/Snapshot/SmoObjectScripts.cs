@@ -332,27 +332,29 @@ namespace Microsoft.SqlServer.Replication.Snapshot
         // ScriptWithList uses, so both interleave in the one file.
         protected void ScriptQuotedIdentifierOnObjects(Scripter scripter, SqlSmoObject[] smoObjects)
         {
+            ScriptObjectsAfterQuotedIdentifierSetting(scripter, smoObjects, "ON");
+        }
+
+        protected void ScriptQuotedIdentifierOffObjects(Scripter scripter, SqlSmoObject[] smoObjects)
+        {
+            ScriptObjectsAfterQuotedIdentifierSetting(scripter, smoObjects, "OFF");
+
+            // The scripts that follow in the snapshot expect the setting back on.
+            if (!Utilities.IsEmptyString(scripter.Options.FileName))
+            {
+                WriteQuotedIdentifierSetting(scripter, "ON");
+            }
+        }
+
+        private static void ScriptObjectsAfterQuotedIdentifierSetting(Scripter scripter, SqlSmoObject[] smoObjects, string setting)
+        {
             if (Utilities.IsEmptyString(scripter.Options.FileName))
             {
                 scripter.ScriptWithList(smoObjects);
                 return;
             }
 
-            StreamWriter scriptFileWriter = null;
-            try
-            {
-                scriptFileWriter = new StreamWriter(scripter.Options.FileName, true, Encoding.Unicode);
-                scriptFileWriter.Write("SET QUOTED_IDENTIFIER ON");
-                scriptFileWriter.Write("\r\nGO\r\n");
-            }
-            finally
-            {
-                if (scriptFileWriter != null)
-                {
-                    scriptFileWriter.Close();
-                    scriptFileWriter = null;
-                }
-            }
+            WriteQuotedIdentifierSetting(scripter, setting);
 
             bool appendToFile = scripter.Options.AppendToFile;
             scripter.Options.AppendToFile = true;
@@ -366,46 +368,13 @@ namespace Microsoft.SqlServer.Replication.Snapshot
             }
         }
 
-        protected void ScriptQuotedIdentifierOffObjects(Scripter scripter, SqlSmoObject[] smoObjects)
+        private static void WriteQuotedIdentifierSetting(Scripter scripter, string setting)
         {
-            if (Utilities.IsEmptyString(scripter.Options.FileName))
-            {
-                scripter.ScriptWithList(smoObjects);
-                return;
-            }
-
             StreamWriter scriptFileWriter = null;
             try
             {
                 scriptFileWriter = new StreamWriter(scripter.Options.FileName, true, Encoding.Unicode);
-                scriptFileWriter.Write("SET QUOTED_IDENTIFIER OFF");
-                scriptFileWriter.Write("\r\nGO\r\n");
-            }
-            finally
-            {
-                if (scriptFileWriter != null)
-                {
-                    scriptFileWriter.Close();
-                    scriptFileWriter = null;
-                }
-            }
-
-            bool appendToFile = scripter.Options.AppendToFile;
-            scripter.Options.AppendToFile = true;
-            try
-            {
-                scripter.ScriptWithList(smoObjects);
-            }
-            finally
-            {
-                scripter.Options.AppendToFile = appendToFile;
-            }
-
-            // The scripts that follow in the snapshot expect the setting back on.
-            try
-            {
-                scriptFileWriter = new StreamWriter(scripter.Options.FileName, true, Encoding.Unicode);
-                scriptFileWriter.Write("SET QUOTED_IDENTIFIER ON");
+                scriptFileWriter.Write("SET QUOTED_IDENTIFIER " + setting);
                 scriptFileWriter.Write("\r\nGO\r\n");
             }
             finally
