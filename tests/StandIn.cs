@@ -21,8 +21,9 @@ namespace Tests
 		public readonly string LogPath;
 		readonly Process process;
 
-		// files: other scenario files (name, text) beside it, for its include lines.
-		public StandIn(string scenario, IDictionary<string, string> files = null)
+		// files: other scenario files (name, text) beside it, for its include lines; port: the port to listen on (a free
+		// one when 0).
+		public StandIn(string scenario, IDictionary<string, string> files = null, int port = 0)
 		{
 			Folder = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Folder);
@@ -33,7 +34,7 @@ namespace Tests
 			string scenarioPath = Path.Combine(Folder, "scenario.txt");
 			File.WriteAllText(scenarioPath, scenario);
 			LogPath = Path.Combine(Folder, "requests.log");
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			TcpListener probe = new TcpListener(IPAddress.Loopback, port);
 			probe.Start();
 			Port = ((IPEndPoint)probe.LocalEndpoint).Port;
 			probe.Stop();
