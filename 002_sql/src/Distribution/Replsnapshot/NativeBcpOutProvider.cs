@@ -104,7 +104,8 @@ namespace Microsoft.SqlServer.Replication.Snapshot.SqlServer
 
 		public void Dispose()
 		{
-			if (m_Connection != null)
+			// a cancelled run (Thread.Abort) must not wait in Close for the rest of an unread answer
+			if (m_Connection != null && (Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) == 0)
 			{
 				m_Connection.Close();
 				m_Connection = null;
