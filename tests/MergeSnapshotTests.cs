@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using SqlServerStandIn;
 using Xunit;
+using static Tests.TransactionalSnapshotTests;
 
 namespace Tests
 {
@@ -82,28 +83,6 @@ namespace Tests
 			string publicationFolder = Directory.GetDirectories(Path.Combine(folder, "repldata", "unc")).Single();
 			Assert.EndsWith("_salesmerge_" + publication, publicationFolder);
 			return Directory.GetDirectories(publicationFolder).Single();
-		}
-
-		static string ArticleFile(string folder, string article, string extension)
-		{
-			return Directory.GetFiles(folder, article + "_*" + extension).Single();
-		}
-
-		static string Script(string folder, string article, string extension)
-		{
-			return File.ReadAllText(ArticleFile(folder, article, extension), Encoding.Unicode);
-		}
-
-		static bool Holds(byte[] data, byte[] part)
-		{
-			for (int i = 0; i + part.Length <= data.Length; i++)
-			{
-				if (data.Skip(i).Take(part.Length).SequenceEqual(part))
-				{
-					return true;
-				}
-			}
-			return false;
 		}
 
 		[Fact]

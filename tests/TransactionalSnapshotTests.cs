@@ -73,17 +73,17 @@ namespace Tests
 		}
 
 		// The file of an article with this extension in a snapshot folder (article files are <article>_<n><ext>).
-		static string ArticleFile(string folder, string article, string extension)
+		internal static string ArticleFile(string folder, string article, string extension)
 		{
 			return Directory.GetFiles(folder, article + "_*" + extension).Single();
 		}
 
-		static string Script(string folder, string article, string extension)
+		internal static string Script(string folder, string article, string extension)
 		{
 			return File.ReadAllText(ArticleFile(folder, article, extension), Encoding.Unicode);
 		}
 
-		static bool Holds(byte[] data, byte[] part)
+		internal static bool Holds(byte[] data, byte[] part)
 		{
 			for (int i = 0; i + part.Length <= data.Length; i++)
 			{
