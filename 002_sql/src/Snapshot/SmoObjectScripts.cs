@@ -59,14 +59,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 
         protected virtual void DoCommonTableArticleCustomizations(Article article, Table smoTable)
         {
-            if (!Utilities.IsEmptyString(article.DestinationObjectName))
-            {
-                smoTable.ScriptName = article.DestinationObjectName;
-            }
-            if (!Utilities.IsEmptyString(article.DestinationObjectOwner))
-            {
-                smoTable.ScriptSchema = article.DestinationObjectOwner;
-            }
+            ScriptUnderDestinationName(article, smoTable);
 
             // The replicated column list is only needed (and only asked for) for vertical partitions.
             Array replicatedColumns = new string[0];
@@ -248,28 +241,27 @@ namespace Microsoft.SqlServer.Replication.Snapshot
             }
         }
 
-        protected virtual void TrimFunctionArticleObjectForScripting(Article article, UserDefinedFunction smoUserDefinedFunction)
+        // the article's object is scripted under the name and owner it has at the subscriber
+        private static void ScriptUnderDestinationName(Article article, ScriptSchemaObjectBase smoObject)
         {
             if (!Utilities.IsEmptyString(article.DestinationObjectName))
             {
-                smoUserDefinedFunction.ScriptName = article.DestinationObjectName;
+                smoObject.ScriptName = article.DestinationObjectName;
             }
             if (!Utilities.IsEmptyString(article.DestinationObjectOwner))
             {
-                smoUserDefinedFunction.ScriptSchema = article.DestinationObjectOwner;
+                smoObject.ScriptSchema = article.DestinationObjectOwner;
             }
+        }
+
+        protected virtual void TrimFunctionArticleObjectForScripting(Article article, UserDefinedFunction smoUserDefinedFunction)
+        {
+            ScriptUnderDestinationName(article, smoUserDefinedFunction);
         }
 
         protected virtual void TrimViewArticleObjectForScripting(Article article, View smoView)
         {
-            if (!Utilities.IsEmptyString(article.DestinationObjectName))
-            {
-                smoView.ScriptName = article.DestinationObjectName;
-            }
-            if (!Utilities.IsEmptyString(article.DestinationObjectOwner))
-            {
-                smoView.ScriptSchema = article.DestinationObjectOwner;
-            }
+            ScriptUnderDestinationName(article, smoView);
 
             foreach (Index smoIndex in smoView.Indexes)
             {
@@ -306,26 +298,12 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 
         protected virtual void TrimStoredProcedureArticleObjectForScripting(Article article, StoredProcedure smoStoredProcedure)
         {
-            if (!Utilities.IsEmptyString(article.DestinationObjectName))
-            {
-                smoStoredProcedure.ScriptName = article.DestinationObjectName;
-            }
-            if (!Utilities.IsEmptyString(article.DestinationObjectOwner))
-            {
-                smoStoredProcedure.ScriptSchema = article.DestinationObjectOwner;
-            }
+            ScriptUnderDestinationName(article, smoStoredProcedure);
         }
 
         protected virtual void TrimAggregateArticleObjectForScripting(Article article, UserDefinedAggregate smoUserDefinedAggregate)
         {
-            if (!Utilities.IsEmptyString(article.DestinationObjectName))
-            {
-                smoUserDefinedAggregate.ScriptName = article.DestinationObjectName;
-            }
-            if (!Utilities.IsEmptyString(article.DestinationObjectOwner))
-            {
-                smoUserDefinedAggregate.ScriptSchema = article.DestinationObjectOwner;
-            }
+            ScriptUnderDestinationName(article, smoUserDefinedAggregate);
         }
 
         // The SET lines go into the scripter's file as batches of their own, in the UTF-16 text and "GO" separators
