@@ -8,7 +8,6 @@ using System.Text;
 
 [assembly: AssemblyTitle("Microsoft.SqlServer.Smo")]
 [assembly: AssemblyVersion("9.0.242.0")]
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
 
 namespace Microsoft.SqlServer.Management.Smo
 {

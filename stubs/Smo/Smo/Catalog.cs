@@ -174,12 +174,9 @@ namespace Microsoft.SqlServer.Management.Smo
 			m_Database = database;
 		}
 
-		// Where the rows come from: the server, unless a test answers the queries itself.
-		internal Func<string, SqlParameter[], DataTable> Source;
-
 		DataTable Query(string text, params SqlParameter[] parameters)
 		{
-			return Source != null ? Source(text, parameters) : m_Database.Server.ConnectionContext.ExecuteQuery(m_Database.Name, text, parameters);
+			return m_Database.Server.ConnectionContext.ExecuteQuery(m_Database.Name, text, parameters);
 		}
 
 		internal SqlSmoObject ObjectById(int id)
