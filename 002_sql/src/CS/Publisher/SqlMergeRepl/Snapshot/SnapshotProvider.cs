@@ -767,7 +767,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                         cMaxPubDirComponentLen)),
                         SnapshotProvider.GenerateShorterFilePrefix(m_SnapshotGenerationAgent.m_Publication,
                         cMaxPubDirComponentLen).Replace("\\", "$"),
-                        DateTime.Now.ToString("yyyyMMddHHmmff", CultureInfo.InvariantCulture)).Replace(Convert.ToChar(0x0A, CultureInfo.InvariantCulture), 'n').Replace(Convert.ToChar(0x0D, CultureInfo.InvariantCulture), 'r');
+                        DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)).Replace(Convert.ToChar(0x0A, CultureInfo.InvariantCulture), 'n').Replace(Convert.ToChar(0x0D, CultureInfo.InvariantCulture), 'r');
 
                 if (UseDistPublisherWorkingDirForGeneration())
                 {
