@@ -294,6 +294,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                     switch ((ArticleOptions)article.Type)
                     {
                         case ArticleOptions.ViewSchemaOnly:
+                        case ArticleOptions.IndexedViewSchemaOnly:
                             articleIdxCommandType = ReplicationCommandType.AddIndexedViewIndicesFileCommand;
                             break;
                         default:
