@@ -795,6 +795,17 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 			}
 			finally
 			{
+				if ( parentThreadMonitor != null )
+				{
+					try
+					{
+						parentThreadMonitor.WaitForAllWorkerThreadsToFinish();
+					}
+					finally
+					{
+						SendSnapshotEndCommands();
+					}
+				}
 				if ( m_bRemoveSnapshotFoldersOnExit )
 				{
 					RemoveSnapshotFolders();
