@@ -300,6 +300,11 @@ end";
 				strTemp = Utilities.OnNullSqlStringMapToEmptyString( dataReader.GetSqlString( 0 ) );
 				iTemp   = Utilities.OnNullSqlInt32MapTo0( dataReader.GetSqlInt32( 1 ) );
 
+				while ( dataReader.Read() )
+				{
+					strTemp += Utilities.OnNullSqlStringMapToEmptyString( dataReader.GetSqlString( 0 ) );
+				}
+
 				if ( ( cSysindexesStatusClusteredIndex == ( iTemp & cSysindexesStatusClusteredIndex ) ) &&
 					 !Utilities.IsEmptyString( strTemp ) )
 				{
