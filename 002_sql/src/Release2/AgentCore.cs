@@ -43,6 +43,7 @@ namespace Microsoft.SqlServer.Replication {
         public int StatementTimeout {
             set {
                 m_StatementTimeout = value;
+                m_ServerConnection.StatementTimeout = value;
             }
         }
 
