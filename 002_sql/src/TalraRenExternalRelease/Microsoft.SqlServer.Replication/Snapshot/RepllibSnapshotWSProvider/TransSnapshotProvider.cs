@@ -535,7 +535,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                     : (int)dataReader.GetByte(4));
                 SynchronizationMethod syncMethod = (SynchronizationMethod)dataReader.GetByte(5);
                 if ((state == SubscriptionState.Subscribed || state == SubscriptionState.Initiated) 
-                    && syncMethod == SynchronizationMethod.Concurrent)
+                    && syncMethod == SynchronizationMethod.Automatic)
                 {
                     Utilities.DrainResults(dataReader);
                     return;
