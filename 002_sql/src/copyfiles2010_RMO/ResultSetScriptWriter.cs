@@ -47,7 +47,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 
             while(dataReader.Read())
             {
-                m_StreamWriter.WriteLine(Microsoft.SqlServer.Replication.Utilities.OnNullSqlStringMapToEmptyString(dataReader.GetString(0)));
+                m_StreamWriter.WriteLine(Microsoft.SqlServer.Replication.Utilities.OnNullSqlStringMapToEmptyString(dataReader.GetSqlString(0)));
                 nLinesWritten++;
             }
 
