@@ -89,10 +89,15 @@ namespace Microsoft.SqlServer.Replication.Snapshot
         /// 
         private void AddSnapshotCommand(int articleID, string commandText, ReplicationCommandType commandType)
         {
-            m_SnapshotCommandQueryParameters =
-                new SnapshotCommandQueryParameters(articleID, ++m_CommandSequenceID, commandText, commandType,
-                                                   m_SnapshotProvider.DistributorTranSequenceNum, false);
-            ExecuteDiscardResults(new CommandSetupDelegate(SetupAddSnapshotCommandQuery));
+            // @command holds 1024 bytes, i.e. 512 UTF-16 characters per record.
+            const int cMaxCommandChars = 512;
+            int offset = 0;
+            while (commandText.Length - offset > cMaxCommandChars)
+            {
+                AddSnapshotCommand(articleID, commandText.Substring(offset, cMaxCommandChars), commandType, true);
+                offset += cMaxCommandChars;
+            }
+            AddSnapshotCommand(articleID, commandText.Substring(offset), commandType, false);
         }
 
         private void AddSnapshotCommand(int articleID, string commandText, ReplicationCommandType commandType, bool isPartialCommand)
