@@ -393,8 +393,8 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                     else if (typeof(UserDefinedType    ).Equals(this.m_SmoObject.GetType())) return ReplicationCommandType.CMD_TYPE_CREATE_UDT;
                     else if (typeof(SqlAssembly        ).Equals(this.m_SmoObject.GetType())) return ReplicationCommandType.CMD_TYPE_CREATE_ASSEMBLY;
                     else if (typeof(XmlSchemaCollection).Equals(this.m_SmoObject.GetType())) return ReplicationCommandType.CMD_TYPE_CREATE_XMLSCHEMACOLLECTION;
-                    else if (typeof(PartitionScheme)   .Equals(this.m_SmoObject.GetType())) return ReplicationCommandType.CMD_TYPE_CREATE_PARTITIONFUNCTION;
-                    else if (typeof(PartitionFunction) .Equals(this.m_SmoObject.GetType())) return ReplicationCommandType.CMD_TYPE_CREATE_PARTITIONSCHEME;
+                    else if (typeof(PartitionScheme)   .Equals(this.m_SmoObject.GetType())) return ReplicationCommandType.CMD_TYPE_CREATE_PARTITIONSCHEME;
+                    else if (typeof(PartitionFunction) .Equals(this.m_SmoObject.GetType())) return ReplicationCommandType.CMD_TYPE_CREATE_PARTITIONFUNCTION;
                     else if (typeof(FullTextCatalog)   .Equals(this.m_SmoObject.GetType())) return ReplicationCommandType.CMD_TYPE_CREATE_FULLTEXTCATALOG;
 
                     return ReplicationCommandType.CMD_TYPE_DEFAULT;
