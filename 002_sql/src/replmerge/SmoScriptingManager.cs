@@ -144,7 +144,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot {
 
         protected string FormatSqlVariant(object sqlVariant){
             if ((null == sqlVariant) || (sqlVariant is NullExtendedPropertyValue))return "NULL";
-            if ((sqlVariant is int) || (sqlVariant is short) || (sqlVariant is long) || (sqlVariant is double) || (sqlVariant is float))return sqlVariant.ToString();
+            if ((sqlVariant is int) || (sqlVariant is short) || (sqlVariant is long) || (sqlVariant is double) || (sqlVariant is float))return System.Convert.ToString(sqlVariant, System.Globalization.CultureInfo.InvariantCulture);
             if (sqlVariant is byte[])return Microsoft.SqlServer.Replication.Utilities.ByteArrayToHexadecimalString((byte[])sqlVariant);
             if (sqlVariant is Guid)return Microsoft.SqlServer.Replication.Utilities.MakeSqlNStringLiteral(((System.Guid)sqlVariant).ToString("D", System.Globalization.CultureInfo.InvariantCulture));
             if (sqlVariant is string)return Microsoft.SqlServer.Replication.Utilities.MakeSqlNStringLiteral(sqlVariant.ToString());
