@@ -692,8 +692,8 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                 {
                     RemoveSnapshotCommand(mergeArticle.Name,
                         (mergeArticle.IsViewSchemaOnlyArticle
-                            ? ReplicationCommandType.CommandTableIndex
-                            : ReplicationCommandType.CommandViewIndex));
+                            ? ReplicationCommandType.CommandViewIndex
+                            : ReplicationCommandType.CommandTableIndex));
                 }
 
                 if (mergeArticle.RequiresTrigScript)
