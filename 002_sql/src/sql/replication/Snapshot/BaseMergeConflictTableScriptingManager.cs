@@ -239,7 +239,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 
         protected void LogMessage(TaggedStringResource stringResource, params object[] argumentList)
         {
-            LogMessage(stringResource, argumentList);
+            m_AgentCore.LogMessage(stringResource, argumentList);
         }
 
         protected void ExecuteDiscardResults(AgentCore.CommandSetupDelegate commandSetupDelegate)
