@@ -1837,7 +1837,7 @@ namespace Microsoft.SqlServer.Replication {
 				cNativeRECF_CO_INIT + 64, 
 				MessageTarget.CommandLine, 
 				defaultVerboseLevels, 
-				MessageStatus.Fail);
+				MessageStatus.InProgress);
 		public static TaggedStringResource INITSYNC_GENERATEDYNSNAP =
 			new TaggedStringResource(
 				cNativeRECF_CO_INIT + 67, 
