@@ -111,6 +111,7 @@ namespace Microsoft.SqlServer.Replication
 
 			private System.Threading.ManualResetEvent m_cancelWaitHandle;
 			private bool m_internalSignal;
+			private System.Threading.ManualResetEvent m_internalWaitHandle = new System.Threading.ManualResetEvent(false);
 
 			/// <summary>
 			/// Signal the thread that is waiting to cancel that it should wake up (Agents are shutting down)
@@ -119,7 +120,7 @@ namespace Microsoft.SqlServer.Replication
 			{
                 m_internalSignal = true;
 
-				m_cancelWaitHandle.Set();
+				m_internalWaitHandle.Set();
 
 				return;
 			}
@@ -131,7 +132,7 @@ namespace Microsoft.SqlServer.Replication
 			{
 				try
 				{
-					m_cancelWaitHandle.WaitOne();
+					System.Threading.WaitHandle.WaitAny(new System.Threading.WaitHandle[] { m_cancelWaitHandle, m_internalWaitHandle });
 				}
 				catch (Exception)
 				{
