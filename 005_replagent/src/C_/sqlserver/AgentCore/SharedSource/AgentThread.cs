@@ -404,6 +404,8 @@ namespace Microsoft.SqlServer.Replication
 
                 m_WorkItemQueue = new UnboundedProducerConsumerQueue(m_InitialWorkItemQueueSize);
 
+                m_MainWorkerThreadProvider.Initialize();
+
                 System.Collections.IEnumerator enumerator = m_MainWorkerThreadProvider.GetEnumerator();
 
                 // bootstrap the queue worker threads
