@@ -861,7 +861,7 @@ namespace Microsoft.SqlServer.Replication
                         iAttempt++;
                         DoSafeRollback(m_Connection);
                         LogMessage(e);
-                        if (iAttempt == m_DeadlockRetryCount) // If this call is the last allowed attempt, we can rethrow the exception to the caller
+                        if (iAttempt >= m_DeadlockRetryCount) // If this call is the last allowed attempt, we can rethrow the exception to the caller
                         {
                             throw; // rethrow the same exception
                         }
