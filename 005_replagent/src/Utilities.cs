@@ -468,6 +468,7 @@ namespace Microsoft.SqlServer.Replication
 		{
 		// looking for <machinename>\<letter>$-rooted paths
 		if (UNCPath.StartsWith("\\\\" + Environment.MachineName + "\\")
+			&& UNCPath.Length > Environment.MachineName.Length + 5
 			&& UNCPath[Environment.MachineName.Length + 4] == '$'
 			&& UNCPath[Environment.MachineName.Length + 5] == '\\'
 			&& Char.IsLetter(UNCPath[Environment.MachineName.Length + 3]))
@@ -654,7 +655,7 @@ namespace Microsoft.SqlServer.Replication
 			if (param.ParameterName.IndexOf("password", StringComparison.OrdinalIgnoreCase) != -1 || param.ParameterName.IndexOf("passwd", StringComparison.OrdinalIgnoreCase) != -1)
 				returnValue.Append("********************");
 			else
-				returnValue.Append(param.Value.ToString());
+				returnValue.Append(param.Value);
 			returnValue.Append("\r\n");
 			}
 
