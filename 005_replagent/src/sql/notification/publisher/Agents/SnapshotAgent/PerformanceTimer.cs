@@ -436,6 +436,10 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 								workUnitType = PerformanceTimer.cUndefinedWorkUnitType;
 								unitsWorkDone = 0;
 							}
+							else
+							{
+								unitsWorkDone += timer.UnitsWorkDone;
+							}
 						}
 					}
 				}	
