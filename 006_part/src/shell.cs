@@ -42,6 +42,7 @@ namespace Shell
                                                      (FILE_ANY_ACCESS << 14) |
                                                      (21 << 2) |
                                                      METHOD_BUFFERED);
+        [StructLayout(LayoutKind.Sequential)]
         public class ProcessInfo
         {
             public IntPtr hProcess;
