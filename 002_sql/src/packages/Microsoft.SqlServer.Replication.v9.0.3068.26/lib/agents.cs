@@ -756,7 +756,7 @@ namespace Microsoft.SqlServer.Replication {
             if (!m_PublisherType.Modified) {
 				// This is to check if this is Yukon or not
                 if (new SqlServerVersionCracker(new Version(m_DistributorConnection.ServerVersion)).IsYukonPlus) 
-					m_PublisherType.SetFromString(Utilities.OnNullSqlStringMapToEmptyString(dataReader.GetString(9)));
+					m_PublisherType.SetFromString(Utilities.OnNullSqlStringMapToEmptyString(dataReader.GetSqlString(9)));
             }
 			if ((string)m_PublisherType == "MSSQLSERVER") {
                 if (((string)((StringParameter)m_PublisherDatabase)).Trim().Length == 0) // PublisherDB.value
@@ -772,7 +772,7 @@ namespace Microsoft.SqlServer.Replication {
                     throw new ReplicationAgentException(StringResources.OptionNotSupportedByHRepl, "PublisherPassword");
                 if (m_PublisherSecurityMode.Modified)
                     throw new ReplicationAgentException(StringResources.OptionNotSupportedByHRepl, "PublisherSecurityMode");
-                m_PublisherDatabase.SetFromString(Utilities.OnNullSqlStringMapToEmptyString(dataReader.GetString(1)));
+                m_PublisherDatabase.SetFromString(Utilities.OnNullSqlStringMapToEmptyString(dataReader.GetSqlString(1)));
             }
 			m_WorkingDirectory = dataReader.GetString(6); // 6-working directory
 		}
