@@ -183,7 +183,18 @@ namespace Tests
 			Assert.Contains(run.Calls("sp_MSactivate_auto_sub"), e => e.Parameters["@status"] == "startsnapshottransaction");
 			Assert.Contains("create procedure [sp_MSins_dbocustomers_msrepl_ccs]", Script(folder, "customers", ".sch"));
 			Assert.Contains("exec sp_MSdefer_check @objname = N'orders', @objowner = N'dbo'", run.Commands);
+			Assert.DoesNotContain(run.Calls("sp_MSadd_snapshot_history"), e => e.Parameters["@runstatus"] == "6");
 			ArticleFile(folder, "orders", ".bcp");
+		}
+
+		[Fact]
+		public void WithoutImmediateSyncTheSnapshotIsTakenForAnAutomaticSubscription()
+		{
+			Run run = new Run("transactional-subscribed.txt");
+
+			Assert.True(run.ExitCode == 0, run.Output);
+			Assert.Single(run.Calls("sp_helpsubscription"));
+			ArticleFile(run.SnapshotFolder("repldata"), "orders", ".bcp");
 		}
 
 		[Fact]
