@@ -130,6 +130,7 @@ namespace Tests
 			Assert.Contains(commands, c => c.Value.StartsWith("sync -t\"dbo\".\"MSmerge_contents\" -d\"") && c.Value.EndsWith("/MSmerge_contents90_forall.bcp\""));
 			Assert.Contains(run.Calls("sp_MSsetconflictscript"), e => e.Parameters["@article"] == "orders" && e.Parameters["@conflict_script"].EndsWith("/" + Path.GetFileName(ArticleFile(snapshot, "orders", ".cft"))));
 			Assert.Contains(run.Calls("sp_changemergepublication"), e => e.Parameters["@property"] == "snapshot_ready" && e.Parameters["@value"] == "true");
+			Assert.Contains(run.Calls("sp_MSremove_mergereplcommand"), e => e.Parameters["@article"] == "customer_totals" && e.Parameters["@schematype"] == "64");
 			Assert.Contains("A snapshot of 4 article(s) was generated.", run.Output);
 		}
 
