@@ -1,5 +1,5 @@
 /*
- * Stands for coredll.dll of a Windows CE device, as the Shell (006_part/src/shell.cs) calls it:
+ * Stands for coredll.dll of a Windows CE device, as the Shell (Shell/src/shell.cs) calls it:
  * KernelIoControl answers IOCTL_HAL_GET_DEVICEID with a fixed stand-in DEVICE_ID the way a device's HAL
  * does (ERROR_INSUFFICIENT_BUFFER and the needed size first, then the DEVICE_ID); GetLastError gives the
  * thread's last error. The error is also left in errno, which Mono reads for SetLastError=true.

@@ -1,8 +1,8 @@
 /*
  * Stand-in for Windows' string loader (LoadStringW, FreeLibrary) and the product's
  * resource-DLL loader (InitSharedBins, SharedLoadResourceDLL) that the Module externs
- * of 001_ApiClr call. The "resource DLL" is the plain data file replres.txt beside this
- * library: one message a line, "<id><TAB><text>" in FormatMessage syntax, UTF-8;
+ * (Microsoft.SqlServer.Replication/Module.cs) call. The "resource DLL" is the plain data
+ * file replres.txt beside this library: one message a line, "<id><TAB><text>" in FormatMessage syntax, UTF-8;
  * lines starting with '#' are comments.
  */
 #define _GNU_SOURCE
