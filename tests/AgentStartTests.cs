@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-	// J1: snapshot.exe's start: usage, bad parameters, definition files, 6.x switches, encrypted passwords.
+	// snapshot.exe's start: usage, bad parameters, definition files, 6.x switches, encrypted passwords.
 	public class AgentStartTests
 	{
 		internal static readonly string BinFolder = AppDomain.CurrentDomain.BaseDirectory;

@@ -11,7 +11,7 @@ using static Tests.TransactionalSnapshotTests;
 
 namespace Tests
 {
-	// J3, J4: merge snapshots (-ReplicationType 2), end to end: snapshot.exe against the SQL Server stand-in answering as
+	// Merge snapshots (-ReplicationType 2), end to end: snapshot.exe against the SQL Server stand-in answering as
 	// the Distributor and the Publisher of salesmerge from stubs/SqlServer/scenarios/merge.txt (README, "Merge snapshot").
 	public class MergeSnapshotTests
 	{

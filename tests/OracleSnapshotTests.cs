@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-	// J5: a snapshot of an Oracle publication. The distributor side runs on the stand-in (scenarios/oracle.txt); with
+	// A snapshot of an Oracle publication. The distributor side runs on the stand-in (scenarios/oracle.txt); with
 	// no Oracle client here the run ends at the Oracle connect with the agent's own error.
 	public class OracleSnapshotTests
 	{

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-	// J10: the Shell, behind its licence check, shows the nag form with the code derived from the device id.
+	// The Shell, behind its licence check, shows the nag form with the code derived from the device id.
 	public class ShellTests
 	{
 		// The ids of the device stand-in, stubs/native/Coredll.c.

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-	// J2: transactional snapshots, end to end: snapshot.exe against the SQL Server stand-in answering as the
+	// Transactional snapshots, end to end: snapshot.exe against the SQL Server stand-in answering as the
 	// Distributor and Publisher from the scenarios in stubs/SqlServer/scenarios (copied to bin/scenarios).
 	public class TransactionalSnapshotTests
 	{
