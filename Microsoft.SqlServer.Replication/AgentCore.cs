@@ -463,7 +463,7 @@ namespace Microsoft.SqlServer.Replication
             this.m_MessageRouter = new MessageRouter(
                                         new OutputFile(        this.m_OutputVerboseLevel, this.m_Output             ),
                                         this.m_HistoryLogger,
-                                        new StatusLogger((byte)0, this.m_Status, this.m_Mutex, this));
+                                        new StatusLogger(0, this.m_Status, this.m_Mutex, this));
         }
 
 

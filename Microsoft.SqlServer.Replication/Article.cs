@@ -35,8 +35,8 @@ namespace Microsoft.SqlServer.Replication {
         
         protected static Int32 GetLow32BitsFromSchemaOption(byte[] schemaOption) {
             unchecked {
-                return (Int32) ((Int32) schemaOption[cSchemaOptionByteSize/2] << 24 | (Int32) schemaOption[cSchemaOptionByteSize/2+1] << 16 |
-                                (Int32) schemaOption[cSchemaOptionByteSize/2+2] << 8 | (Int32) schemaOption[cSchemaOptionByteSize/2+3]);
+                return schemaOption[cSchemaOptionByteSize/2] << 24 | schemaOption[cSchemaOptionByteSize/2+1] << 16 |
+                                schemaOption[cSchemaOptionByteSize/2+2] << 8 | schemaOption[cSchemaOptionByteSize/2+3];
             }
         }
 

@@ -41,7 +41,7 @@ namespace Microsoft.SqlServer.Replication {
 		}
 
 		public IEnumerator GetEnumerator() {
-			return (IEnumerator) new ComErrorCollectionEnumerator(
+			return new ComErrorCollectionEnumerator(
 				m_FlatExceptionCollection.GetEnumerator());
 		}
 

@@ -118,7 +118,7 @@ namespace Microsoft.SqlServer.Replication
         XmlToNText                                = (1 << 28),
         MaxTypesToMatchingNonMaxTypes             = (1 << 29),
         Permissions                               = (1 << 30),
-        AttemptToDropNonArticleDependencies       = unchecked((int)(1 << 31))
+        AttemptToDropNonArticleDependencies       = unchecked(1 << 31)
     };
 
     internal enum PreCreationOption

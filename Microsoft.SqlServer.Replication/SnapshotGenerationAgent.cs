@@ -303,20 +303,20 @@ namespace Microsoft.SqlServer.Replication {
 		}
 
 		private void CheckRequirements() {
-			if ((((string)((StringParameter)m_Publisher)).Trim().Length == 0) || (((string)((StringParameter)m_Publisher)) == "%"))
+			if ((((string)m_Publisher).Trim().Length == 0) || (((string)m_Publisher) == "%"))
 				throw new ReplicationAgentException(StringResources.InvalidParameterValue, "Publisher", m_Publisher);
-			if (((string)((StringParameter)m_Distributor)).Trim().Length == 0)
+			if (((string)m_Distributor).Trim().Length == 0)
 				throw new ReplicationAgentException(StringResources.MissingRequiredParameter, "Distributor");
-			if ((((string)((StringParameter)m_Publication)).Trim().Length == 0) && Utilities.IsEmptyString((string)((StringParameter)m_JobID)) && ((int)((Int32Parameter)m_TaskID) == 0))
+			if ((((string)m_Publication).Trim().Length == 0) && Utilities.IsEmptyString((string)m_JobID) && ((int)m_TaskID == 0))
 				throw new ReplicationAgentException(StringResources.MissingRequiredParameter, "Publication");
 
 			if (m_PublisherSecurityMode.Modified || m_PublisherLogin.Modified) {
-				if (((SecurityMode)m_PublisherSecurityMode) == SecurityMode.Standard && ((string)((StringParameter)m_PublisherLogin)).Trim().Length == 0)
+				if (((SecurityMode)m_PublisherSecurityMode) == SecurityMode.Standard && ((string)m_PublisherLogin).Trim().Length == 0)
 					throw new ReplicationAgentException(StringResources.StandardSecurityRequiresLogin, "PublisherLogin", StringResources.resourceManager.GetString("Publisher", CultureInfo.CurrentCulture));
 			}
 
 			if ((m_DistributorSecurityMode.Modified) || m_DistributorLogin.Modified) {
-				if (((SecurityMode)m_DistributorSecurityMode) == SecurityMode.Standard && ((string)((StringParameter)m_DistributorLogin)).Trim().Length == 0)
+				if (((SecurityMode)m_DistributorSecurityMode) == SecurityMode.Standard && ((string)m_DistributorLogin).Trim().Length == 0)
 					throw new ReplicationAgentException(StringResources.StandardSecurityRequiresLogin, "Distributor", StringResources.resourceManager.GetString("Distributor", CultureInfo.CurrentCulture));
 			}
 
@@ -342,10 +342,10 @@ namespace Microsoft.SqlServer.Replication {
 		/// <seealso cref="PublisherDatabase">Property <b>PublisherDatabase</b></seealso>
         public string Publisher {
 			get {
-				return (String)((StringParameter)m_Publisher);
+				return (String)m_Publisher;
 			}
 			set {
-				((BaseParameter)m_Publisher).Set(value);
+				m_Publisher.Set(value);
 			}
 		}
 
@@ -356,10 +356,10 @@ namespace Microsoft.SqlServer.Replication {
         ///	<seealso cref="PublisherSecurityMode">Property <b>PublisherSecurityMode</b></seealso>
         public string PublisherDatabase {
 			get {
-				return (string)((StringParameter)m_PublisherDatabase);
+				return (string)m_PublisherDatabase;
 			}
 			set {
-				((BaseParameter)m_PublisherDatabase).Set(value);
+				m_PublisherDatabase.Set(value);
 			}
 		}
 
@@ -367,10 +367,10 @@ namespace Microsoft.SqlServer.Replication {
 		///	<seealso cref="ReplicationType">Property <b>ReplicationType</b></seealso>
         public string Publication {
 			get {
-				return (string)((StringParameter)m_Publication);
+				return (string)m_Publication;
 			}
 			set {
-				((BaseParameter)m_Publication).Set(value);
+				m_Publication.Set(value);
 			}
 		}
 
@@ -381,7 +381,7 @@ namespace Microsoft.SqlServer.Replication {
 				return (ReplicationType)m_ReplicationType;
 			}
 			set {
-				((BaseParameter)m_ReplicationType).Set(value);
+				m_ReplicationType.Set(value);
 			}
 		}
 
@@ -391,10 +391,10 @@ namespace Microsoft.SqlServer.Replication {
 		///	<seealso cref="DistributorPassword">Property <b>DistributorPassword</b></seealso>
         public string Distributor {
 			get {
-				return (String)((StringParameter)m_Distributor);
+				return (String)m_Distributor;
 			}
 			set {
-				((BaseParameter)m_Distributor).Set(value);
+				m_Distributor.Set(value);
 			}
 		}
 			
@@ -418,7 +418,7 @@ namespace Microsoft.SqlServer.Replication {
 				return(((SecurityMode)m_DistributorSecurityMode));
 			}
 			set {
-				((BaseParameter)m_DistributorSecurityMode).Set(value);
+				m_DistributorSecurityMode.Set(value);
 			}
 		}
 
@@ -428,10 +428,10 @@ namespace Microsoft.SqlServer.Replication {
 		///	<seealso cref="DistributorPassword">Property <b>DistributorPassword</b></seealso>
         public string DistributorLogin {
 			get {
-				return (String)((StringParameter)m_DistributorLogin);
+				return (String)m_DistributorLogin;
 			}
 			set {
-				((BaseParameter)m_DistributorLogin).Set(value);
+				m_DistributorLogin.Set(value);
 			}
 		}
 
@@ -445,7 +445,7 @@ namespace Microsoft.SqlServer.Replication {
 				return (String)m_DistributorPassword;
 			}
 			set {
-				((BaseParameter)m_DistributorPassword).Set(value);
+				m_DistributorPassword.Set(value);
 			}
 		}
 
@@ -462,7 +462,7 @@ namespace Microsoft.SqlServer.Replication {
 				return (String)m_DistributorPassword;
 			}
 			set {
-				((BaseParameter)m_DistributorPassword).SetFromEncryptedString(value);
+				m_DistributorPassword.SetFromEncryptedString(value);
 			}
 		}
 		
@@ -481,7 +481,7 @@ namespace Microsoft.SqlServer.Replication {
 				return (SecurityMode)m_PublisherSecurityMode;
 			}
 			set {
-				((BaseParameter)m_PublisherSecurityMode).Set(value);
+				m_PublisherSecurityMode.Set(value);
 			}
 		}
 
@@ -494,10 +494,10 @@ namespace Microsoft.SqlServer.Replication {
 		///	<seealso cref="PublisherEncryptedPassword">Property <b>PublisherPassword</b></seealso>
         public string PublisherLogin {
 			get {
-				return (String)((StringParameter)m_PublisherLogin);
+				return (String)m_PublisherLogin;
 			}
 			set {
-				((BaseParameter)m_PublisherLogin).Set(value);
+				m_PublisherLogin.Set(value);
 			}
 		}
 
@@ -513,7 +513,7 @@ namespace Microsoft.SqlServer.Replication {
 				return (String)m_PublisherPassword;
 			}
 			set {
-				((BaseParameter)m_PublisherPassword).Set(value);
+				m_PublisherPassword.Set(value);
 			}
 		}
 
@@ -530,7 +530,7 @@ namespace Microsoft.SqlServer.Replication {
 				return (String)m_PublisherPassword;
 			}
 			set {
-				((BaseParameter)m_PublisherPassword).SetFromEncryptedString(value);
+				m_PublisherPassword.SetFromEncryptedString(value);
 			}
 		}
 
@@ -547,10 +547,10 @@ namespace Microsoft.SqlServer.Replication {
 		/// <seealso cref="Snapshot.ReaderThread.GenerateTableSubsetByBCPOut()">Method <b>ReaderThread.GenerateTableSubsetByBCPOut()</b></seealso>
         public int MaxBcpThreads {
 			get {
-				return (int)((Int32Parameter)m_MaxBcpThreads);
+				return (int)m_MaxBcpThreads;
 			}
 			set {
-				((BaseParameter)m_MaxBcpThreads).Set(value);
+				m_MaxBcpThreads.Set(value);
 			}
 		}
 
@@ -558,10 +558,10 @@ namespace Microsoft.SqlServer.Replication {
 		///	<seealso cref="Snapshot.ReaderThread.GenerateTableSubsetByBCPOut()">Method <b>ReaderThread.GenerateTableSubsetByBCPOut()</b></seealso>
         public int BcpBatchSize {
 			get {
-				return (int)((Int32Parameter)m_BcpBatchSize);
+				return (int)m_BcpBatchSize;
 			}
 			set {
-				((BaseParameter)m_BcpBatchSize).Set(value);
+				m_BcpBatchSize.Set(value);
 			}
 		}
 
@@ -582,10 +582,10 @@ namespace Microsoft.SqlServer.Replication {
 		/// <seealso cref="Snapshot.ReaderThread.GenerateTableSubsetByBCPOut()">Method <b>ReaderThread.GenerateTableSubsetByBCPOut()</b></seealso>
 		public string RowDelimiter {
 			get {
-				return (String)((StringParameter)m_RowDelimiter);
+				return (String)m_RowDelimiter;
 			}
 			set {
-				((BaseParameter)m_RowDelimiter).Set(value);
+				m_RowDelimiter.Set(value);
 			}
 		}
 
@@ -603,10 +603,10 @@ namespace Microsoft.SqlServer.Replication {
 		/// <seealso cref="Snapshot.ReaderThread.GenerateTableSubsetByBCPOut()">Method <b>ReaderThread.GenerateTableSubsetByBCPOut()</b></seealso>
 		public string FieldDelimiter {
 			get {
-				return (String)((StringParameter)m_FieldDelimiter);
+				return (String)m_FieldDelimiter;
 			}
 			set {
-				((BaseParameter)m_FieldDelimiter).Set(value);
+				m_FieldDelimiter.Set(value);
 			}
 		}
 
@@ -618,7 +618,7 @@ namespace Microsoft.SqlServer.Replication {
 				return(bool)m_70Subscribers;
 			}
 			set {
-				((BaseParameter)m_70Subscribers).Set(value);
+				m_70Subscribers.Set(value);
 			}
 		}
 
@@ -629,10 +629,10 @@ namespace Microsoft.SqlServer.Replication {
         ///	<seealso cref="StartQueueTimeout">Property <b>StartQueueTimeout</b></seealso>
         public string DynamicFilterLogin {
 			get {
-				return (String)((StringParameter)m_DynamicFilterLogin);
+				return (String)m_DynamicFilterLogin;
 			}
 			set {
-				((BaseParameter)m_DynamicFilterLogin).Set(value);
+				m_DynamicFilterLogin.Set(value);
 			}
 		}
 
@@ -643,10 +643,10 @@ namespace Microsoft.SqlServer.Replication {
 		///	<seealso cref="StartQueueTimeout">Property <b>StartQueueTimeout</b></seealso>
 		public string DynamicFilterHostName {
 			get {
-				return (String)((StringParameter)m_DynamicFilterHostName);
+				return (String)m_DynamicFilterHostName;
 			}
 			set {
-				((BaseParameter)m_DynamicFilterHostName).Set(value);
+				m_DynamicFilterHostName.Set(value);
 			}
 		}
 
@@ -661,7 +661,7 @@ namespace Microsoft.SqlServer.Replication {
 				return(string)m_DynamicSnapshotLocation;
 			}
 			set {
-				((BaseParameter)m_DynamicSnapshotLocation).Set(value);
+				m_DynamicSnapshotLocation.Set(value);
 			}
 		}
 
@@ -672,10 +672,10 @@ namespace Microsoft.SqlServer.Replication {
         ///	<seealso cref="OnetimeDynamicSnapshot">Property <b>OnetimeDynamicSnapshot</b></seealso>
         public int StartQueueTimeout {
 			get {
-				return (int)((Int32Parameter)m_StartQueueTimeout);
+				return (int)m_StartQueueTimeout;
 			}
 			set {
-				((BaseParameter)m_StartQueueTimeout).Set(value);
+				m_StartQueueTimeout.Set(value);
 			}
 		}
 
@@ -686,7 +686,7 @@ namespace Microsoft.SqlServer.Replication {
 				return(bool)(m_MaxNetworkOptimization);
 			}
 			set {
-				((BaseParameter)m_MaxNetworkOptimization).Set(value);
+				m_MaxNetworkOptimization.Set(value);
 			}
 		}
 
@@ -700,7 +700,7 @@ namespace Microsoft.SqlServer.Replication {
 				return(bool)(m_OnetimeDynamicSnapshot);
 			}
 			set {
-				((BaseParameter)m_OnetimeDynamicSnapshot).Set(value);
+				m_OnetimeDynamicSnapshot.Set(value);
 			}
 		}
 
@@ -759,10 +759,10 @@ namespace Microsoft.SqlServer.Replication {
 					m_PublisherType.SetFromString(Utilities.OnNullSqlStringMapToEmptyString(dataReader.GetSqlString(9)));
             }
 			if ((string)m_PublisherType == "MSSQLSERVER") {
-                if (((string)((StringParameter)m_PublisherDatabase)).Trim().Length == 0) // PublisherDB.value
+                if (((string)m_PublisherDatabase).Trim().Length == 0) // PublisherDB.value
                     throw new ReplicationAgentException(StringResources.MissingRequiredParameter, "PublisherDB");
             } else if (((string)m_PublisherType).Substring(0, "ORACLE".Length).ToUpper(CultureInfo.InvariantCulture) == "ORACLE") {
-                if (((string)((StringParameter)m_PublisherDatabase)).Length > 0 && (string)((StringParameter)m_Publisher) != (string)((StringParameter)m_PublisherDatabase))
+                if (((string)m_PublisherDatabase).Length > 0 && (string)m_Publisher != (string)m_PublisherDatabase)
 					throw new ReplicationAgentException(StringResources.InvalidPublisherDB, m_PublisherDatabase, m_Publisher);
                 if ((ReplicationType)m_ReplicationType == ReplicationType.Merge)
                     throw new ReplicationAgentException(StringResources.MergeReplicationNotSupportedByHRepl);
@@ -786,7 +786,7 @@ namespace Microsoft.SqlServer.Replication {
             command = new SqlCommand("select 'id' = convert(int, srvid) from master..sysservers where upper(srvname) = upper(@publisher)", m_DistributorConnection);
             command.CommandType = CommandType.Text;
             SqlParameter parameter = command.Parameters.Add("@publisher", SqlDbType.NVarChar, 128); // sysname
-            parameter.Value = (string)(StringParameter)m_Publisher;
+            parameter.Value = (string)m_Publisher;
 		}
 
 		private void GetPublisherIDProcessResult(SqlDataReader dataReader) {
@@ -845,7 +845,7 @@ namespace Microsoft.SqlServer.Replication {
 		private void SetupDistributorConnections() {
 			LogMessage(StringResources.AgentHistoryStartup);
             LogMessage(StringResources.ConnectingToServer, StringResources.resourceManager.GetString("Distributor", CultureInfo.CurrentCulture), m_Distributor.ToString());
-            m_DistributorConnection = Utilities.CreateOpenedSqlConnection("Snapshot Agent History Connection for publication '" + Utilities.ContractStringToFit((string)(StringParameter)this.m_Publisher, 23) + ":" + Utilities.ContractStringToFit((string)(StringParameter)this.m_PublisherDatabase, 23) + ":" + Utilities.ContractStringToFit((string)(StringParameter)m_Publication, 23) + "'", m_Distributor, m_DistributionDB, m_DistributorSecurityMode, m_DistributorLogin, m_DistributorPassword, m_LoginTimeout, m_PacketSize, new ServerNameParameter(m_Mutex, "Distributor"));
+            m_DistributorConnection = Utilities.CreateOpenedSqlConnection("Snapshot Agent History Connection for publication '" + Utilities.ContractStringToFit((string)this.m_Publisher, 23) + ":" + Utilities.ContractStringToFit((string)this.m_PublisherDatabase, 23) + ":" + Utilities.ContractStringToFit((string)m_Publication, 23) + "'", m_Distributor, m_DistributionDB, m_DistributorSecurityMode, m_DistributorLogin, m_DistributorPassword, m_LoginTimeout, m_PacketSize, new ServerNameParameter(m_Mutex, "Distributor"));
 			m_HistoryLogger.SetConnection(m_DistributorConnection, m_QueryTimeout);
 
 			// Retrieve the distribution database and publisher information
@@ -864,7 +864,7 @@ namespace Microsoft.SqlServer.Replication {
 			m_HistoryLogger.Start();
 
 			// Now let's get a connection to the distribution database
-            m_DistributorConnection = Utilities.CreateOpenedSqlConnection("Snapshot Agent Distributor Connection for publication '" + Utilities.ContractStringToFit((string)(StringParameter)this.m_Publisher, 23) + ":" + Utilities.ContractStringToFit((string)(StringParameter)this.m_PublisherDatabase, 23) + ":" + Utilities.ContractStringToFit((string)(StringParameter)m_Publication, 23) + "'", m_Distributor, m_DistributionDB, m_DistributorSecurityMode, m_DistributorLogin, m_DistributorPassword, m_LoginTimeout, m_PacketSize, new ServerNameParameter(m_Mutex, "Distributor"));
+            m_DistributorConnection = Utilities.CreateOpenedSqlConnection("Snapshot Agent Distributor Connection for publication '" + Utilities.ContractStringToFit((string)this.m_Publisher, 23) + ":" + Utilities.ContractStringToFit((string)this.m_PublisherDatabase, 23) + ":" + Utilities.ContractStringToFit((string)m_Publication, 23) + "'", m_Distributor, m_DistributionDB, m_DistributorSecurityMode, m_DistributorLogin, m_DistributorPassword, m_LoginTimeout, m_PacketSize, new ServerNameParameter(m_Mutex, "Distributor"));
 		}
 
 		///	<include file='AgentCore.xml' path='doc/AgentCore/ProfileAgentType/*'/>
@@ -895,8 +895,8 @@ namespace Microsoft.SqlServer.Replication {
 				Snapshot.SnapshotProvider snapshotProvider = InstantiateSnapshotProvider();
 				snapshotProvider.GenerateSnapshot();
 			} finally {
-				((StringParameter)m_DistributionDB).Set("");
-                if ((object)m_DistributorConnection != null) {
+				m_DistributionDB.Set("");
+                if (m_DistributorConnection != null) {
                     m_DistributorConnection.Close();
                     m_DistributorConnection = null;
                 }

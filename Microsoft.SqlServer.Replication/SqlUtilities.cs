@@ -258,7 +258,7 @@ namespace Microsoft.SqlServer.Replication
                             }
                             else
                             {
-                                m_sbCurrentBatch.Append(((object)sbPossibleEnd).ToString());
+                                m_sbCurrentBatch.Append(sbPossibleEnd.ToString());
                                 sbPossibleEnd = new System.Text.StringBuilder("", cInitialGoBufferCapacity);
                                 ps  = DoDefaultStateTransition(cCurrentChar);
                             }
@@ -309,7 +309,7 @@ namespace Microsoft.SqlServer.Replication
                             }
                             else
                             {
-                                m_sbCurrentBatch.Append(((object)sbPossibleEnd).ToString());
+                                m_sbCurrentBatch.Append(sbPossibleEnd.ToString());
                                 sbPossibleEnd = new System.Text.StringBuilder("", cInitialGoBufferCapacity);
                                 ps  = DoDefaultStateTransition(cCurrentChar);
                             }

@@ -657,7 +657,7 @@ namespace Microsoft.SqlServer.Replication
                 m_SourceTypeID   = 0;
                 m_ErrorTypeID    = 0;
                 m_SourceName     = null; 
-                m_ErrorCode      = (Int32) 0;
+                m_ErrorCode      = 0;
                 m_ErrorText      = null;
 
             }
@@ -693,7 +693,7 @@ namespace Microsoft.SqlServer.Replication
         /// <param name="outputVerboseLevel">The output verbose level controlling what and how much to display</param>
         /// <param name="filename">The name of the file to send the messages to</param>
         public OutputFile(OutputVerboseLevelParameter outputVerboseLevel, string filename) : 
-            base((byte)(VerboseLevelParameter)outputVerboseLevel)
+            base((byte)outputVerboseLevel)
         {
             if (filename == null ||
                 filename.Trim().Length == 0 ||

@@ -137,14 +137,14 @@ namespace Microsoft.SqlServer.Replication
 	[Flags]
 	internal enum MessageTarget : byte
 	{
-		None = (byte)0,
-		History = (byte)0x01,
-		OutputFile = (byte)0x02,
-		Status = (byte)0x04,
-		All = (byte)(History | OutputFile | Status),
+		None = 0,
+		History = 0x01,
+		OutputFile = 0x02,
+		Status = 0x04,
+		All = History | OutputFile | Status,
 		StatusMessageCallback = Status,
 		// the agent's written output: the output file and the history, not the status callback
-		Output = (byte)(OutputFile | History),
+		Output = OutputFile | History,
 		// messages of a command line run go everywhere
 		CommandLine = All
 	}

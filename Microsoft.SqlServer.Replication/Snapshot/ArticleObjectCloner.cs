@@ -575,7 +575,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 						destinationColumn.DefaultSchema			= sourceColumn.DefaultSchema;
 						destinationColumn.Default				= sourceColumn.Default;
 					
-						DataType	dataType = (DataType)sourceColumn.DataType;
+						DataType	dataType = sourceColumn.DataType;
                     
                         // It is only in the case of direct articles on views that
                         // we convert based on the setting. This is not a possibility

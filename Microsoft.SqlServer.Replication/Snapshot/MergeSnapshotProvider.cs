@@ -2584,7 +2584,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                 transactionManager = new RetryableSqlServerTransactionManager(
                     new RetryableSqlServerTransactionManager.TransactionDelegate(
                         this.LockBaseTablesTransaction), this.PublisherConnection,
-                    (AgentCore) this.m_SnapshotGenerationAgent);
+                    this.m_SnapshotGenerationAgent);
                 transactionManager.ExecuteTransaction(true);
                 try
                 {
@@ -2775,7 +2775,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                                 bcpWorkItem.BcpObjectOwner), PublisherConnection);
                         }
                     }
-                    foreach (string viewName in (ArrayList)perArticleContentsViewsQueryManager.YukonBaseContentsViewList)
+                    foreach (string viewName in perArticleContentsViewsQueryManager.YukonBaseContentsViewList)
                     {
                         ExecuteAdHocQueryDiscardResults(Utilities.GetDropViewCommand(viewName, "dbo"), PublisherConnection);
                     }

@@ -79,7 +79,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot {
 
             public DependencyCollectionToUrnListEnumerationAdaptor(Microsoft.SqlServer.Management.Smo.DependencyCollection sortedDependencyCollection){m_SortedDependencyCollection = sortedDependencyCollection;}
 
-            public IEnumerator GetEnumerator(){return new DependencyNodeToUrnEnumerator(((ArrayList)m_SortedDependencyCollection).GetEnumerator());}
+            public IEnumerator GetEnumerator(){return new DependencyNodeToUrnEnumerator(m_SortedDependencyCollection.GetEnumerator());}
         }
 
         protected virtual void AnalyzeCheckAndDefaultConstraints(ArrayList articleScriptingBundles, IDictionary dictUrnKeyArticleScriptingBundles){
@@ -175,7 +175,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot {
                     a = n.Name;
             }
 
-            switch(((System.Type)objParent.GetType()).ToString()){
+            switch(objParent.GetType().ToString()){
                 case "Microsoft.SqlServer.Management.Smo.Database":
                     s = string.Empty;
                     break;

@@ -31,7 +31,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                 int num = 0;
 
                 num += smoUserDefinedFunction.ExtendedProperties.Count;
-                IEnumerator columnCountEnumerator = ((IEnumerable)smoUserDefinedFunction.Columns).GetEnumerator();
+                IEnumerator columnCountEnumerator = smoUserDefinedFunction.Columns.GetEnumerator();
                 try
                 {
                     while (columnCountEnumerator.MoveNext())
@@ -80,7 +80,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                         list[index] = ep;
                         index++;
                     }
-                    IEnumerator columnEnumerator = ((IEnumerable)smoUserDefinedFunction.Columns).GetEnumerator();
+                    IEnumerator columnEnumerator = smoUserDefinedFunction.Columns.GetEnumerator();
                     try
                     {
                         while (columnEnumerator.MoveNext())
@@ -199,7 +199,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                 int num = 0;
 
                 num += smoView.ExtendedProperties.Count;
-                IEnumerator columnCountEnumerator = ((IEnumerable)smoView.Columns).GetEnumerator();
+                IEnumerator columnCountEnumerator = smoView.Columns.GetEnumerator();
                 try
                 {
                     while (columnCountEnumerator.MoveNext())
@@ -274,7 +274,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                         list[index] = ep;
                         index++;
                     }
-                    IEnumerator columnEnumerator = ((IEnumerable)smoView.Columns).GetEnumerator();
+                    IEnumerator columnEnumerator = smoView.Columns.GetEnumerator();
                     try
                     {
                         while (columnEnumerator.MoveNext())
@@ -491,7 +491,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
 
                 if ((articleWrapper.SchemaOption & CreationScriptOptions.Statistics) == CreationScriptOptions.Statistics)
                 {
-                    IEnumerator statisticEnumerator = ((IEnumerable)smoView.Statistics).GetEnumerator();
+                    IEnumerator statisticEnumerator = smoView.Statistics.GetEnumerator();
                     try
                     {
                         while (statisticEnumerator.MoveNext())

@@ -168,7 +168,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
             }
 
             throw new InternalErrorException(
-                StringResources.UnexpectedArticleType, ((ArticleOptions)articleType).ToString(CultureInfo.CurrentCulture));
+                StringResources.UnexpectedArticleType, articleType.ToString(CultureInfo.CurrentCulture));
         }
 
         protected Urn GetArticleBaseObjectUrn(Article article)

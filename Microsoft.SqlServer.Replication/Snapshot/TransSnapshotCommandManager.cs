@@ -236,7 +236,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
             {
                 if (article.IsArticleObject)
                 {
-                    switch ((ArticleOptions)article.Type)
+                    switch (article.Type)
                     {
                         case ArticleOptions.ProcSchemaOnly:
                             articleSchemaCommandType = ReplicationCommandType.AddProceduralSchemaFileCommand;
@@ -291,7 +291,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
             {
                 if (article.RequiresIdxScript)
                 {
-                    switch ((ArticleOptions)article.Type)
+                    switch (article.Type)
                     {
                         case ArticleOptions.ViewSchemaOnly:
                         case ArticleOptions.IndexedViewSchemaOnly:
@@ -302,7 +302,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                             break;
                     }
 
-                    if ((bool)article.SchemaScriptIsAutomaticallyGenerated)
+                    if (article.SchemaScriptIsAutomaticallyGenerated)
                     {
                         AddSnapshotCommand(article.ArticleID, ConstructArticleFileCommandPath(article, ".idx"),
                             articleIdxCommandType);
@@ -479,7 +479,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                                     "<DropDependentObjectToken:{0}> {1}",
                                     Guid.NewGuid().ToString().Replace("-", string.Empty),
                                     dependentObject.GetDropSchemaCommand(m_SnapshotProvider.DefaultTargetVersion)),
-                                ((SqlServerSnapshotProvider.NonArticleObjectWrapper)dependentObject).GetDropSchemaCommandType(
+                                dependentObject.GetDropSchemaCommandType(
                                     m_SnapshotProvider.DefaultTargetVersion));
 
                             objectToLog = dependentObject.FullyQualifiedObjectName;
@@ -517,13 +517,13 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                         AddSnapshotCommand(article.ArticleID,
                             ConstructArticleFileCommandPath(dependentObject,
                             ".sch"),
-                            ((SqlServerSnapshotProvider.NonArticleObjectWrapper)dependentObject).SchCommandType);
+                            dependentObject.SchCommandType);
 
                         if (article.RequiresXppScript && dependentObject.IncludesExtendedProperties)
                         {
                             AddSnapshotCommand(article.ArticleID, ConstructArticleFileCommandPath(dependentObject,
                                 ".xpp"),
-                                ((SqlServerSnapshotProvider.NonArticleObjectWrapper)dependentObject).XppCommandType);
+                                dependentObject.XppCommandType);
                         }
 
                         objectToLog = dependentObject.FullyQualifiedObjectName;

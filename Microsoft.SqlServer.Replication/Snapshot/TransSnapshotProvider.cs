@@ -532,7 +532,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                 SubscriptionState state
                     = (SubscriptionState)(this.PublisherVersionIsShilohPlus 
                     ? dataReader.GetInt32(4)
-                    : (int)dataReader.GetByte(4));
+                    : dataReader.GetByte(4));
                 SynchronizationMethod syncMethod = (SynchronizationMethod)dataReader.GetByte(5);
                 if ((state == SubscriptionState.Subscribed || state == SubscriptionState.Initiated) 
                     && syncMethod == SynchronizationMethod.Automatic)

@@ -182,7 +182,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot.Oracle
 		private static void AddParameter( OracleCommand command, string strName, string strValue )
 		{
 			OracleParameter parameter = command.Parameters.Add( strName, OracleType.VarChar );
-			parameter.Value = ( strValue == null ) ? ( object ) DBNull.Value : strValue;
+			parameter.Value = ( strValue == null ) ? DBNull.Value : strValue;
 		}
 
 		private static void AddParameter( OracleCommand command, string strName, int value )
@@ -426,7 +426,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot.Oracle
 					m_Writer.Write( fNull ? ( ushort ) 0xFFFF : ( ushort ) data.Length );
 					break;
 				default:
-					m_Writer.Write( fNull ? -1L : ( long ) data.Length );
+					m_Writer.Write( fNull ? -1L : data.Length );
 					break;
 			}
 			if ( !fNull )

@@ -72,11 +72,11 @@ public void ResetDeadlockSimulationSequence ()
 						this.CreateInitialPermutationVector ();
 					else
 						this.RotatePermutationVectorRangeToTheRight (this.m_HighestIndexReached / 2, this.m_HighestIndexReached);
-					return (System.Collections.IEnumerator)new AdaptiveTableLockingEnumeratorFactory.TableArticleFilterEnumerator ((System.Collections.IEnumerator)new AdaptiveTableLockingEnumeratorFactory.PermutedArticleEnumerator (this, this.m_ArticleList, this.m_PermutationVector));
+					return new AdaptiveTableLockingEnumeratorFactory.TableArticleFilterEnumerator (new AdaptiveTableLockingEnumeratorFactory.PermutedArticleEnumerator (this, this.m_ArticleList, this.m_PermutationVector));
 				}
 				if (this.m_PermutationVector == null)
-					return (System.Collections.IEnumerator)new AdaptiveTableLockingEnumeratorFactory.TableArticleFilterEnumerator ((System.Collections.IEnumerator)new AdaptiveTableLockingEnumeratorFactory.RegularArticleEnumerator (this, this.m_ArticleList));
-				return (System.Collections.IEnumerator)new AdaptiveTableLockingEnumeratorFactory.TableArticleFilterEnumerator ((System.Collections.IEnumerator)new AdaptiveTableLockingEnumeratorFactory.PermutedArticleEnumerator (this, this.m_ArticleList, this.m_PermutationVector));
+					return new AdaptiveTableLockingEnumeratorFactory.TableArticleFilterEnumerator (new AdaptiveTableLockingEnumeratorFactory.RegularArticleEnumerator (this, this.m_ArticleList));
+				return new AdaptiveTableLockingEnumeratorFactory.TableArticleFilterEnumerator (new AdaptiveTableLockingEnumeratorFactory.PermutedArticleEnumerator (this, this.m_ArticleList, this.m_PermutationVector));
 			}
 
 		private class TableArticleFilterEnumerator : System.Collections.IEnumerator
@@ -162,7 +162,7 @@ public void ResetDeadlockSimulationSequence ()
 						if (this.m_CurrentIndex == -1 || this.m_ReachedEnd)
 							throw new System.InvalidOperationException ();
 						else
-							return (object) this.m_ArticleList[this.m_CurrentIndex];
+							return this.m_ArticleList[this.m_CurrentIndex];
 					}
 				}
 		}
@@ -216,7 +216,7 @@ public void ResetDeadlockSimulationSequence ()
 						if (this.m_CurrentIndex == -1 || this.m_ReachedEnd)
 							throw new System.InvalidOperationException ();
 						else
-							return (object) this.m_ArticleList[this.m_PermutationVector[this.m_CurrentIndex]];
+							return this.m_ArticleList[this.m_PermutationVector[this.m_CurrentIndex]];
 					}
 				}
 		}

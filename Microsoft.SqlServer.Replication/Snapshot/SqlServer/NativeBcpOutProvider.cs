@@ -328,7 +328,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot.SqlServer
 					writer.Write(fNull ? -1 : data.Length);
 					break;
 				default:
-					writer.Write(fNull ? -1L : (long)data.Length);
+					writer.Write(fNull ? -1L : data.Length);
 					break;
 			}
 			if (!fNull)
