@@ -2,8 +2,7 @@ namespace Microsoft.SqlServer.Replication
 {
     internal class SequenceNumberDispenser {
 		public ulong GetNext() {
-			ulong result=m_SequenceNumber++;
-			return(result);
+			return(m_SequenceNumber++);
 		}
 
 		public void Reset() {

@@ -65,8 +65,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot {
                 public void Reset(){m_SortedDependencyNodeEnumerator.Reset();}
 
                 public bool MoveNext(){
-                    bool hasMore = m_SortedDependencyNodeEnumerator.MoveNext();
-                    return hasMore;
+                    return m_SortedDependencyNodeEnumerator.MoveNext();
                 }
 
                 // the sorted collection's items are the objects' Urns

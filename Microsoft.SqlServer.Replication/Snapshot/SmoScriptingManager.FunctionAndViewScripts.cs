@@ -28,16 +28,16 @@ namespace Microsoft.SqlServer.Replication.Snapshot
             if (!this.m_SqlServerSnapshotProvider.TryReusingGeneratedFile(scripter.Options.FileName))
             {
                 SnapshotProvider.CreateEmptyUniCodeFileWithHeader(scripter.Options.FileName);
-                int num = 0;
+                int extendedPropertyCount = 0;
 
-                num += smoUserDefinedFunction.ExtendedProperties.Count;
+                extendedPropertyCount += smoUserDefinedFunction.ExtendedProperties.Count;
                 IEnumerator columnCountEnumerator = smoUserDefinedFunction.Columns.GetEnumerator();
                 try
                 {
                     while (columnCountEnumerator.MoveNext())
                     {
                         Column column = (Column)columnCountEnumerator.Current;
-                        num += column.ExtendedProperties.Count;
+                        extendedPropertyCount += column.ExtendedProperties.Count;
                     }
                 }
                 finally
@@ -57,7 +57,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                     while (parameterCountEnumerator.MoveNext())
                     {
                         UserDefinedFunctionParameter udfp = (UserDefinedFunctionParameter)parameterCountEnumerator.Current;
-                        num += udfp.ExtendedProperties.Count;
+                        extendedPropertyCount += udfp.ExtendedProperties.Count;
                     }
                 }
                 finally
@@ -71,9 +71,9 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                         parameterCountDisposable.Dispose();
                     }
                 }
-                if (num > 0)
+                if (extendedPropertyCount > 0)
                 {
-                    SqlSmoObject[] list = new SqlSmoObject[num];
+                    SqlSmoObject[] list = new SqlSmoObject[extendedPropertyCount];
                     int index = 0;
                     foreach (ExtendedProperty ep in smoUserDefinedFunction.ExtendedProperties)
                     {
@@ -196,16 +196,16 @@ namespace Microsoft.SqlServer.Replication.Snapshot
             if (!this.m_SqlServerSnapshotProvider.TryReusingGeneratedFile(scripter.Options.FileName))
             {
                 SnapshotProvider.CreateEmptyUniCodeFileWithHeader(scripter.Options.FileName);
-                int num = 0;
+                int extendedPropertyCount = 0;
 
-                num += smoView.ExtendedProperties.Count;
+                extendedPropertyCount += smoView.ExtendedProperties.Count;
                 IEnumerator columnCountEnumerator = smoView.Columns.GetEnumerator();
                 try
                 {
                     while (columnCountEnumerator.MoveNext())
                     {
                         Column column = (Column)columnCountEnumerator.Current;
-                        num += column.ExtendedProperties.Count;
+                        extendedPropertyCount += column.ExtendedProperties.Count;
                     }
                 }
                 finally
@@ -227,7 +227,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                         Index countedIndex = (Index)indexCountEnumerator.Current;
                         if (!countedIndex.IgnoreForScripting)
                         {
-                            num += countedIndex.ExtendedProperties.Count;
+                            extendedPropertyCount += countedIndex.ExtendedProperties.Count;
                         }
                     }
                 }
@@ -250,7 +250,7 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                         Trigger trigger = (Trigger)triggerCountEnumerator.Current;
                         if (!trigger.IgnoreForScripting)
                         {
-                            num += trigger.ExtendedProperties.Count;
+                            extendedPropertyCount += trigger.ExtendedProperties.Count;
                         }
                     }
                 }
@@ -265,9 +265,9 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                         triggerCountDisposable.Dispose();
                     }
                 }
-                if (num > 0)
+                if (extendedPropertyCount > 0)
                 {
-                    SqlSmoObject[] list = new SqlSmoObject[num];
+                    SqlSmoObject[] list = new SqlSmoObject[extendedPropertyCount];
                     int index = 0;
                     foreach (ExtendedProperty ep in smoView.ExtendedProperties)
                     {
@@ -623,16 +623,16 @@ namespace Microsoft.SqlServer.Replication.Snapshot
             if (!this.m_SqlServerSnapshotProvider.TryReusingGeneratedFile(scripter.Options.FileName))
             {
                 SnapshotProvider.CreateEmptyUniCodeFileWithHeader(scripter.Options.FileName);
-                int num = 0;
+                int extendedPropertyCount = 0;
 
-                num += smoStoredProcedure.ExtendedProperties.Count;
+                extendedPropertyCount += smoStoredProcedure.ExtendedProperties.Count;
                 IEnumerator parameterCountEnumerator = ((IEnumerable)smoStoredProcedure.Parameters).GetEnumerator();
                 try
                 {
                     while (parameterCountEnumerator.MoveNext())
                     {
                         StoredProcedureParameter spp = (StoredProcedureParameter)parameterCountEnumerator.Current;
-                        num += spp.ExtendedProperties.Count;
+                        extendedPropertyCount += spp.ExtendedProperties.Count;
                     }
                 }
                 finally
@@ -646,9 +646,9 @@ namespace Microsoft.SqlServer.Replication.Snapshot
                         parameterCountDisposable.Dispose();
                     }
                 }
-                if (num > 0)
+                if (extendedPropertyCount > 0)
                 {
-                    SqlSmoObject[] list = new SqlSmoObject[num];
+                    SqlSmoObject[] list = new SqlSmoObject[extendedPropertyCount];
                     int index = 0;
                     foreach (ExtendedProperty ep in smoStoredProcedure.ExtendedProperties)
                     {

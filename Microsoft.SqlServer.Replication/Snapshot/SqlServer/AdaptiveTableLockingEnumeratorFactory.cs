@@ -58,10 +58,10 @@ public void ResetDeadlockSimulationSequence ()
 				startIndex = 0 >= startIndex ? 0 : startIndex;
 				if (endIndex <= startIndex)
 					return;
-				int num = this.m_PermutationVector[endIndex];
+				int endValue = this.m_PermutationVector[endIndex];
 				for (int index = endIndex - 1; index >= startIndex; --index)
 					this.m_PermutationVector[index + 1] = this.m_PermutationVector[index];
-				this.m_PermutationVector[startIndex] = num;
+				this.m_PermutationVector[startIndex] = endValue;
 			}
         public System.Collections.IEnumerator GetEnumerator ()
 			{
